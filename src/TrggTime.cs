@@ -1,0 +1,99 @@
+using System;
+
+namespace PowerTool
+{
+	public class TrggTime : Trgg
+	{
+		private DateTime dtStart = DateTime.MinValue;
+
+		private long lStart = (long)0;
+
+		private long _seconds = (long)0;
+
+		public DateTime DtStart
+		{
+			get
+			{
+				return this.dtStart;
+			}
+			set
+			{
+				this.dtStart = value;
+			}
+		}
+
+		/// <summary>
+		/// _seconds ends up as a threshold in microseconds, which DateDiff compares against.
+		/// TimeScale.A multiplies by 1,000,000 and B by 1,000, so 2 with A gives 2,000,000. Other
+		/// units keep s as given.
+		/// </summary>
+		public TrggTime(long s, PowerTool.TimeScale unit)
+		{
+			this._seconds = s;
+			switch (unit)
+			{
+				case PowerTool.TimeScale.A:
+				{
+					this._seconds = this._seconds * 1000000L;
+					return;
+				}
+				case PowerTool.TimeScale.B:
+				{
+					this._seconds = this._seconds * (long)1000;
+					return;
+				}
+				default:
+				{
+					return;
+				}
+			}
+		}
+
+		private bool DateDiff(DateTime dtFrom, DateTime dtTo)
+		{
+			bool elapsed = true;
+			bool result;
+			try
+			{
+				TimeSpan fromSpan = new TimeSpan((long)dtFrom.Ticks);
+				TimeSpan toSpan = new TimeSpan((long)dtTo.Ticks);
+				TimeSpan duration = fromSpan.Subtract(toSpan).Duration();
+				// Both spans are turned into microseconds, matching the unit of _seconds.
+				// Duration() makes the order of the two dates irrelevant.
+				elapsed = Math.Ceiling(duration.TotalMilliseconds * 1000) > (double)this._seconds;
+				result = elapsed;
+			}
+			catch
+			{
+				result = true;
+			}
+			return result;
+		}
+
+		public override bool IsOK(PowerTool.newDataFilePoint dfp, bool marker)
+		{
+			this.ProcessConditionBuffer(dfp);
+			bool result;
+			// Once bFlag is set, the trigger stays fired and the clock is no longer read.
+			if (!this.bFlag)
+			{
+				// The first call starts the clock unless DtStart was set beforehand.
+				if (this.dtStart == DateTime.MinValue)
+				{
+					this.dtStart = DateTime.Now;
+				}
+				this.bFlag = this.DateDiff(this.dtStart, DateTime.Now);
+				if (this.lStart == (long)0)
+				{
+					this.lStart = DateTime.Now.Ticks;
+				}
+				result = this.bFlag;
+			}
+			else
+			{
+				result = this.bFlag;
+			}
+			return result;
+		}
+	}
+}
