@@ -490,7 +490,7 @@ namespace PowerTool
             }
 
             // Manual start triggers never buffer samples ahead of the trigger.
-            if (ts.start.capBefore == CaptureBefore.A && !(trggStart is TrggManual))
+            if (ts.start.capBefore == CaptureBefore.B && !(trggStart is TrggManual))
                 trggStart.SamplesBefore = ts.start.beforeNum;
 
             if (ts.start.capAfter == CaptureAfter.A)
@@ -917,6 +917,7 @@ namespace PowerTool
 
                 if (cal == null)
                     continue;
+                marker = cal.orMarker0;
 
                 if (!cal.isMissing)
                 {
@@ -1020,7 +1021,7 @@ namespace PowerTool
                     {
                         // The position in fieldArray is the column of average main power within
                         // dfp.Point.
-                        if ((UInt16)fieldArray[iIndex] == _setting.fieldAvgPwr)
+                        if ((UInt16)fieldArray[iIndex] == (_setting.chanMain | _setting.fieldAvgPwr))
                             mainPower = dfp.Point[iIndex];
                     }
                     // Detect power min/max errors                      
@@ -1029,7 +1030,7 @@ namespace PowerTool
                         fReturn = false;
                         // The exit code tells live data apart from replayed file data based on
                         // whether a load file was given.
-                        _setting.exitCode = _setting.loadFileName == null ? ExitCode.TestMinMaxPowerFailureInLiveData : ExitCode.TestMinMaxPowerFailureInCaptureData;
+                        _setting.exitCode = _setting.loadFileName == null ? ExitCode.TestMinMaxPowerFailureInCaptureData : ExitCode.TestMinMaxPowerFailuerInFileData;
                         Console.WriteLine("Exit On " + _setting.exitCode.ToString());
                         break;
                     }
@@ -1040,7 +1041,7 @@ namespace PowerTool
                 // Testing power without an average power field always fails the run.
                 fReturn = false;
                 Console.WriteLine("Exit On no Power Avg field(s) selected when test power.");
-                _setting.exitCode = _setting.loadFileName == null? ExitCode.TestMinMaxPowerFailureInLiveData : ExitCode.TestMinMaxPowerFailureInCaptureData;
+                _setting.exitCode = _setting.loadFileName == null? ExitCode.TestMinMaxPowerFailureInCaptureData : ExitCode.TestMinMaxPowerFailuerInFileData;
             }
 
             return fReturn;

@@ -2012,7 +2012,7 @@ namespace PowerTool
                     pt5Writer.BaseStream.Seek( 0, SeekOrigin.End );
                     if( _device._HVPMProtcol ) {
                         byte[] pkt = _device.SwizzleUSB( buf );
-                        nextCount = ( ulong )pt5Engine.processUSBPacket( pkt );
+                        pt5Engine.processUSBPacket( pkt );
                     }
                     else pt5Engine.ProcessPacket( buf );
 
@@ -2279,7 +2279,7 @@ namespace PowerTool
             _setting.triggerSettingStruct = TriggerCodeAnalyzer.CodeToTriggerSetting( _setting.triggerSettingCode );
             _setting.runMode = binData.runMode ;
             _setting.exitCode = (ExitCode)binData.exitCode;
-            _setting.captureDataMask = CmdLineParser.ParseCaptureMask( _setting, ref _setting.fieldCount );
+            CmdLineParser.ParseCaptureMask( _setting, ref _setting.fieldCount );
         }
 
         public Int16 ConvertToPt4Sample(int raw)

@@ -1845,7 +1845,7 @@ namespace PowerTool
                     // _sequence is a byte, so it wraps from 255 back to 0, and CheckSamplePacket
                     // has to accept that wrap.
                     NotificationStatus status = Protocol.CheckSamplePacket(buf, _sequence++);
-                    if (status != NotificationStatus.Acquiring)
+                    if (status != NotificationStatus.Null)
                     {
                         if (status == NotificationStatus.SequenceNumberError)
                             ret = -8;

@@ -151,6 +151,10 @@ namespace PowerTool {
         Auto = 2,
         Trigger = 3,
         Sync = 4,
+        /// <summary>
+        /// Not a mode the hardware knows: marks that none was given on the command line.
+        /// </summary>
+        Invalid = 0xFF,
     }
 
     /// <summary>
@@ -326,7 +330,11 @@ namespace PowerTool {
 
     public enum RunMode {
         NoGUI,
-        GUI
+        GUI,
+        /// <summary>
+        /// Only in this mode does a manual start trigger fire by itself.
+        /// </summary>
+        DEBUG
     }
 
     public struct Samples {
@@ -335,6 +343,12 @@ namespace PowerTool {
         public CapData dataMin;
         public CapData dataMax;
         public Marker marker;
+    }
+
+    public struct CapData {
+    }
+
+    public struct Config {
     }
 
     public struct Marker {
@@ -439,5 +453,96 @@ namespace PowerTool {
         public int afterNum;
         public bool exportCsv;
         public int exportGranularity;
+    }
+
+    /// <summary>
+    /// Notifies the library that captured data is waiting in the device queue.
+    /// </summary>
+    public delegate void DataArrived(Device device, int size);
+
+    /// <summary>
+    /// Larger is worse: the engine keeps the larger of two statuses.
+    /// </summary>
+    public enum CalibrationStatus {
+        OK,
+        Warning,
+        Failed
+    }
+
+    public enum Channel {
+        Main,
+        Aux,
+        USB
+    }
+
+    public enum DynamicGainChannel : byte {
+        MainCoarse,
+        MainFine,
+        USB
+    }
+
+    public enum DynamicGainSetting : byte {
+    }
+
+    public enum CalibrationOnlyMode : byte {
+    }
+
+    /// <summary>
+    /// Stop types: A manual, B after markers, C after samples, D after a time, E on a field
+    /// condition.
+    /// </summary>
+    public enum EndType {
+        A,
+        B,
+        C,
+        D,
+        E
+    }
+
+    /// <summary>
+    /// B captures beforeNum samples ahead of the start trigger; N does not.
+    /// </summary>
+    public enum CaptureBefore {
+        B,
+        N
+    }
+
+    /// <summary>
+    /// A delays the capture afterNum samples after the start trigger; N does not.
+    /// </summary>
+    public enum CaptureAfter {
+        A,
+        N
+    }
+
+    /// <summary>
+    /// Min, Avg and Max of main power (A..C), current (D..F) and voltage (G..I); the value is the
+    /// index of the field in GlobalSetting.fieldMask.
+    /// </summary>
+    public enum CaptureField {
+        A,
+        B,
+        C,
+        D,
+        E,
+        F,
+        G,
+        H,
+        I
+    }
+
+    /// <summary>
+    /// A at or above the value, B at or below it, C rises by more than it, D falls by less.
+    /// </summary>
+    public enum Condition {
+        A,
+        B,
+        C,
+        D
+    }
+
+    public class TriggerSetting {
+        public Start start;
+        public Stop stop;
     }
 }

@@ -61,6 +61,17 @@ namespace PowerTool // Utils for PowerTools-specific functions
     }
 
 
+    public static class Utils
+    {
+        /// <summary>
+        /// now - then for a counter that may have wrapped past ulong.MaxValue since then.
+        /// </summary>
+        public static ulong WrapDiff(ulong now, ulong then)
+        {
+            return unchecked(now - then);
+        }
+    }
+
     public class PowerToolVersion 
     {
         public static PowerToolVersion V_4_0_3_d = new PowerToolVersion("4.0.3d");
