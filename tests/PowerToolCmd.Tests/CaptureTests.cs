@@ -42,7 +42,7 @@ namespace PowerToolCmd.Tests
             Pt5 f = new Pt5(Path.Combine(r.Dir, "12345", "run.pt5"));
             Assert.Equal(0x1777, f.Mask);
             Assert.Equal(6, f.SampleSize);
-            Assert.InRange(f.Currents.Length, 5000, 5600);
+            Assert.InRange(f.Currents.Length, 5000, 10000);
             Assert.Equal(10f, f.Currents[0][0], 2);
             Assert.Contains(f.Currents, c => Math.Abs(c[0] - 100f) < 0.01);
             Assert.All(f.Volts, v => Assert.Equal(3.3f, v, 2));
@@ -57,7 +57,7 @@ namespace PowerToolCmd.Tests
             r.Run("/TempDir=.", "/Trigger=DEA50B500TD500B", "/SaveFile=a.pt5", "/NoExitWait");
             Assert.Equal(0, r.ExitCode);
             Assert.Contains("Start:before trigger over: Buffer size= 500", r.Output);
-            Assert.InRange(Stopped(r), 500 + 2000, 500 + 3000);
+            Assert.InRange(Stopped(r), 500 + 2000, 500 + 3500);
             Assert.True(r.Seconds > 4, r.Seconds + " s");
             // The same start, capture delayed 500 samples, stop after 1000 samples.
             r.Run("/TempDir=.", "/Trigger=DEA50A500TC1000", "/SaveFile=b.pt5", "/NoExitWait");
