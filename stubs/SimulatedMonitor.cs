@@ -92,11 +92,6 @@ namespace PowerTool
                 }
             }
 
-            SetRegister(pmapi.Operation.SetSerialNumber, Serial);
-            SetRegister(pmapi.Operation.FirmwareVersion, IsUsb ? 0x20 : 0x14);
-            SetRegister(pmapi.Operation.ProtocolVersion, IsUsb ? 0x14 : 0x10);
-            SetRegister(pmapi.Operation.HardwareRevision, (int)HardwareRevision.D);
-            SetRegister(pmapi.Operation.HardwareModel, IsUsb ? 2 : 3);
             SetRegister(pmapi.Operation.setUsbPassthroughMode, (int)UsbPassthroughMode.Auto);
             // USB unit: 30000 counts between zero and reference are 30 mA on the fine ranges
             // (the scale over 1000) and 3000 mA on the coarse ones.
@@ -114,6 +109,12 @@ namespace PowerTool
                     SetRegister((pmapi.Operation)Enum.Parse(typeof(pmapi.Operation), kv[0]), int.Parse(kv[1]));
                 }
             }
+            // What the monitor is comes from the load file, whatever the state says.
+            SetRegister(pmapi.Operation.SetSerialNumber, Serial);
+            SetRegister(pmapi.Operation.FirmwareVersion, IsUsb ? 0x20 : 0x14);
+            SetRegister(pmapi.Operation.ProtocolVersion, IsUsb ? 0x14 : 0x10);
+            SetRegister(pmapi.Operation.HardwareRevision, (int)HardwareRevision.D);
+            SetRegister(pmapi.Operation.HardwareModel, IsUsb ? 2 : 3);
         }
 
         static float Number(string[] fields, int i)
@@ -193,16 +194,6 @@ namespace PowerTool
             return (int)Math.Max(0, Math.Min(max, Math.Round(zero + current / perCount)));
         }
 
-        public void Open()
-        {
-            lock (this) { StopStream(); }
-        }
-
-        public void Close()
-        {
-            lock (this) { StopStream(); }
-        }
-
         void StartStream()
         {
             if (_streaming)
@@ -212,6 +203,9 @@ namespace PowerTool
             _clock.Restart();
         }
 
+        /// <summary>
+        /// Ends the stream, as a stop does and as opening or closing the connection does.
+        /// </summary>
         public void StopStream()
         {
             lock (this)
@@ -282,10 +276,7 @@ namespace PowerTool
         void QueuePacket(byte[] packet)
         {
             packet[0] = (byte)(packet.Length - 1);
-            byte sum = 0;
-            for (int i = 0; i < packet.Length - 1; i++)
-                sum += packet[i];
-            packet[packet.Length - 1] = sum;
+            packet[packet.Length - 1] = Protocol.CalcChecksum(packet, packet.Length - 1);
             foreach (byte b in packet)
                 _serialOut.Enqueue(b);
         }

@@ -117,7 +117,7 @@ namespace PowerTool
             }
             SimulatedMonitor monitor = target as SimulatedMonitor;
             if (monitor != null)
-                monitor.Close();
+                monitor.StopStream();
             return true;
         }
 
@@ -197,7 +197,7 @@ namespace PowerTool
                 _lastError = ERROR_FILE_NOT_FOUND;
                 return INVALID_HANDLE_VALUE;
             }
-            m.Open();
+            m.StopStream();
             return NewHandle(m, false);
         }
 
@@ -260,24 +260,21 @@ namespace PowerTool
         }
 
         /// <summary>
-        /// Waits for the next record of the bulk pipe; false once the monitor does not stream.
+        /// Waits for the next record of the bulk pipe; false when none came.
         /// </summary>
         public static bool WinUsb_ReadPipe(IntPtr usb, byte pipe, byte[] buffer, uint length, out uint transferred)
         {
             transferred = 0;
             SimulatedMonitor m = Get<SimulatedMonitor>(usb);
-            for (int waits = 0; m != null && waits < 100; waits++)
-            {
-                byte[] record = m.NextRecord();
-                if (record != null)
-                {
-                    transferred = Math.Min(length, (uint)record.Length);
-                    Array.Copy(record, buffer, transferred);
-                    return true;
-                }
-                m.WaitForRecords(1);
-            }
-            return false;
+            if (m == null)
+                return false;
+            m.WaitForRecords(1);
+            byte[] record = m.NextRecord();
+            if (record == null)
+                return false;
+            transferred = Math.Min(length, (uint)record.Length);
+            Array.Copy(record, buffer, transferred);
+            return true;
         }
 
         public static bool WinUsb_AbortPipe(IntPtr usb, byte pipe)
