@@ -140,21 +140,19 @@ namespace PowerTool
 
         void WriteRegister(pmapi.Operation op, byte[] data, int offset, int length)
         {
-            int at = -1;
+            int at = 0;
+            bool oneByte = true;
             // The classic unit takes its 16-bit current limits a byte at a time.
             switch (op)
             {
                 case pmapi.Operation.setRunTimeCurrentLimitHigh: at = 1; op = pmapi.Operation.SetHVRunCurrentLimit; break;
-                case pmapi.Operation.setRunTimeCurrentLimitLow: at = 0; op = pmapi.Operation.SetHVRunCurrentLimit; break;
+                case pmapi.Operation.setRunTimeCurrentLimitLow: op = pmapi.Operation.SetHVRunCurrentLimit; break;
                 case pmapi.Operation.setPowerUpCurrentLimitHigh: at = 1; op = pmapi.Operation.SetHVPowerUpCurrentLimit; break;
-                case pmapi.Operation.setPowerUpCurrentLimitLow: at = 0; op = pmapi.Operation.SetHVPowerUpCurrentLimit; break;
+                case pmapi.Operation.setPowerUpCurrentLimitLow: op = pmapi.Operation.SetHVPowerUpCurrentLimit; break;
+                default: oneByte = false; break;
             }
-            byte[] value = BitConverter.GetBytes(at < 0 ? 0 : Register(op));
-            if (at >= 0)
-                length = 1;
-            else
-                at = 0;
-            Array.Copy(data, offset, value, at, Math.Min(length, 4 - at));
+            byte[] value = BitConverter.GetBytes(oneByte ? Register(op) : 0);
+            Array.Copy(data, offset, value, at, oneByte ? 1 : Math.Min(length, 4));
             _registers[op] = value;
             List<string> lines = new List<string>();
             foreach (KeyValuePair<pmapi.Operation, byte[]> r in _registers)
