@@ -87,10 +87,6 @@ namespace PowerToolCmd
 			{
 				// Only 1 device exists, so force it to connect to it.
 				g.serialNumber = (string)dL[0];
-				// The save path was built while the serial was still empty; put the chosen one in it.
-				string noSerialPath = g.tempDirectory + "\\\\";
-				if( g.saveFileName != null && g.saveFileName.StartsWith(noSerialPath) )
-					g.saveFileName = g.tempDirectory + "\\" + g.serialNumber + "\\" + g.saveFileName.Substring(noSerialPath.Length);
 			}
 			
 			if( !string.IsNullOrEmpty(g.serialNumber) )

@@ -39,7 +39,7 @@ namespace PowerToolCmd.Tests
                 .Run("/TempDir=.", "/Trigger=ETC5000", "/SaveFile=run.pt5", "/Vout=3.30", "/NoExitWait");
             Assert.Equal(0, r.ExitCode);
             Assert.Contains("Exit On Trigger Stopped:5000", r.Output);
-            Pt5 f = new Pt5(Path.Combine(r.Dir, "12345", "run.pt5"));
+            Pt5 f = new Pt5(Path.Combine(r.Dir, "run.pt5"));
             Assert.Equal(0x1777, f.Mask);
             Assert.Equal(6, f.SampleSize);
             Assert.InRange(f.Currents.Length, 5000, 10000);
@@ -77,14 +77,14 @@ namespace PowerToolCmd.Tests
             Assert.Equal(0, r.ExitCode);
             Assert.Equal((int)UsbPassthroughMode.On, Register(r, pmapi.Operation.setUsbPassthroughMode));
             Assert.Equal((int)(4.2f * 1048576f), Register(r, pmapi.Operation.setHVMainVoltage));
-            Pt5 kept = new Pt5(Path.Combine(r.Dir, "4242", "kept.pt5"));
+            Pt5 kept = new Pt5(Path.Combine(r.Dir, "kept.pt5"));
             Assert.Equal(14, kept.SampleSize);
             Assert.Equal(new[] { 10f, 1f, 0.5f }, kept.Currents[0]);
             Assert.Equal(4.2f, kept.Volts[0], 2);
 
             // /Vout=0 leaves the output as it is; without /KeepPower it is off after the capture.
             r.Run("/TempDir=.", "/Trigger=ETC1000", "/SaveFile=off.pt5", "/Vout=0", "/NoExitWait");
-            Assert.Equal(4.2f, new Pt5(Path.Combine(r.Dir, "4242", "off.pt5")).Volts[0], 2);
+            Assert.Equal(4.2f, new Pt5(Path.Combine(r.Dir, "off.pt5")).Volts[0], 2);
             Assert.Equal(0, Register(r, pmapi.Operation.setHVMainVoltage));
         }
 
@@ -96,7 +96,7 @@ namespace PowerToolCmd.Tests
             Assert.Equal(0, r.ExitCode);
             string[] rows = File.ReadAllLines(Path.Combine(r.Dir, "run.csv"));
             Assert.StartsWith("Time (seconds),Main Avg Current (mA),Main Avg Power (mW),Main Avg Voltage (V),", rows[0]);
-            int samples = new Pt5(Path.Combine(r.Dir, "4242", "run.pt5")).Currents.Length;
+            int samples = new Pt5(Path.Combine(r.Dir, "run.pt5")).Currents.Length;
             Assert.Equal((samples + 99) / 100, rows.Length - 1);
             Assert.Equal(new[] { "0.0000", "10", "33", "3.3" }, rows[1].Split(',').Take(4));
             Assert.StartsWith("0.0200,", rows[2]);
@@ -119,8 +119,9 @@ namespace PowerToolCmd.Tests
         [Fact]
         public void MonitorChosenBySerial()
         {
-            ToolRun r = new ToolRun().Monitor("HV", 4242, TwoSteps)
-                .Run("/TempDir=.", "/Serial=4242", "/Trigger=ETC1000", "/SaveFile=run.pt5", "/NoExitWait");
+            ToolRun r = new ToolRun().Monitor("HV", 4242, TwoSteps);
+            Directory.CreateDirectory(Path.Combine(r.Dir, "4242"));
+            r.Run("/TempDir=.", "/Serial=4242", "/Trigger=ETC1000", "/SaveFile=run.pt5", "/NoExitWait");
             Assert.Equal(0, r.ExitCode);
             Assert.True(File.Exists(Path.Combine(r.Dir, "4242", "run.pt5")));
             r.Run("/TempDir=.", "/Serial=999", "/Trigger=ETC1000", "/SaveFile=run.pt5", "/NoExitWait");

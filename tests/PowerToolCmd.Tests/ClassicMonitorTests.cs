@@ -17,7 +17,7 @@ namespace PowerToolCmd.Tests
                 .Run("/TempDir=.", "/Trigger=ETC5000", "/SaveFile=run.pt5", "/Vout=3.30", "/CaptureDataMask=0x7777", "/NoExitWait");
             Assert.Equal(0, r.ExitCode);
             Assert.Contains("Exit On Trigger Stopped:5000", r.Output);
-            Pt5 f = new Pt5(Path.Combine(r.Dir, "777", "run.pt5"));
+            Pt5 f = new Pt5(Path.Combine(r.Dir, "run.pt5"));
             Assert.Equal(new[] { 20f, 1f, 0.5f }, f.Currents[0], new Near(0.005f));
             Assert.Contains(f.Currents, c => Math.Abs(c[0] - 200f) < 0.2 && Math.Abs(c[2] - 10f) < 0.01);
             Assert.All(f.Volts, v => Assert.Equal(3.3f, v, 2));

@@ -15,7 +15,7 @@ namespace PowerToolCmd.Tests
             ToolRun r = new ToolRun().Monitor("HV", 4242, "10000 10\n10000 100\n")
                 .Run("/TempDir=.", "/Trigger=ETC5000", "/SaveFile=run.pt5", "/Vout=3.30", "/NoExitWait");
             Assert.Equal(0, r.ExitCode);
-            string file = Path.Combine("4242", "run.pt5");
+            string file = "run.pt5";
             r.StandIn = null;
 
             r.Run("/NoHardware", "/LoadFile=" + file, "/TestMaxPower=400", "/NoExitWait");
@@ -37,7 +37,7 @@ namespace PowerToolCmd.Tests
                 .Run("/TempDir=.", "/Trigger=ETC1000", "/SaveFile=run.pt5", "/CaptureDataMask=0x1070", "/NoExitWait");
             Assert.Equal(0, r.ExitCode);
             r.StandIn = null;
-            r.Run("/NoHardware", "/LoadFile=" + Path.Combine("4242", "run.pt5"), "/TestMaxPower=400", "/NoExitWait");
+            r.Run("/NoHardware", "/LoadFile=run.pt5", "/TestMaxPower=400", "/NoExitWait");
             Assert.Equal(8, r.ExitCode);
             Assert.Contains("Exit On no Power Avg field(s) selected when test power.", r.Output);
         }

@@ -26,13 +26,12 @@ namespace PowerToolCmd.Tests
         }
 
         /// <summary>
-        /// Attaches a monitor; DIR/serial is made for its captures, as the tool expects.
+        /// Attaches a monitor.
         /// </summary>
         public ToolRun Monitor(string model, int serial, string load)
         {
             StandIn = Path.Combine(Dir, "monitor.txt");
             File.WriteAllText(StandIn, "serial=" + serial + "\nmodel=" + model + "\n" + load);
-            Directory.CreateDirectory(Path.Combine(Dir, serial.ToString()));
             return this;
         }
 
