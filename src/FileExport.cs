@@ -116,7 +116,7 @@ namespace PowerTool
             double[] powerFactors = new double[] { 1e-3, 1, 1e3 };
             double[] voltFactors = new double[] { 1, 1e3, 1e6 };
 
-            double[] totalPlugVals = new double[] { 0, 0, 0, double.MaxValue, double.MaxValue, double.MaxValue, double.MinValue, double.MinValue, double.MinValue };
+            double[,] totalPlugVals = new double[,] { { 0, 0, 0, double.MaxValue, double.MaxValue, double.MaxValue, double.MinValue, double.MinValue, double.MinValue }, { 0, 0, 0, double.MaxValue, double.MaxValue, double.MaxValue, double.MinValue, double.MinValue, double.MinValue }, { 0, 0, 0, double.MaxValue, double.MaxValue, double.MaxValue, double.MinValue, double.MinValue, double.MinValue } };
 
             int hwSampleRate = g_setting.hwSampleRate;
             int swSampleRate = (int)g_setting.swSampleRate;
@@ -290,9 +290,9 @@ namespace PowerTool
                                         double val = factor * vals[(int)fieldMapIndex[key]];
 
                                         // tally up for totals
-                                        if (fieldIndex < 3) totalPlugVals[fieldIndex] += val;
-                                        else if (fieldIndex < 6) { if (val < totalPlugVals[fieldIndex]) totalPlugVals[fieldIndex] = val; }
-                                        else { if (val > totalPlugVals[fieldIndex]) totalPlugVals[fieldIndex] = val; }
+                                        if (fieldIndex < 3) totalPlugVals[chanIndex, fieldIndex] += val;
+                                        else if (fieldIndex < 6) { if (val < totalPlugVals[chanIndex, fieldIndex]) totalPlugVals[chanIndex, fieldIndex] = val; }
+                                        else { if (val > totalPlugVals[chanIndex, fieldIndex]) totalPlugVals[chanIndex, fieldIndex] = val; }
 
                                         // write out field row
                                         if (!skipLine)
@@ -301,7 +301,7 @@ namespace PowerTool
                                             // max columns print the running extreme over the rows
                                             // folded in since the last written line.
                                             if (fieldIndex < 3) { }
-                                            else { val = totalPlugVals[fieldIndex]; }
+                                            else { val = totalPlugVals[chanIndex, fieldIndex]; }
 
                                             val = Math.Round(val, 4);
                                             // The format is chosen by the field's position mod 3.
@@ -325,7 +325,7 @@ namespace PowerTool
             
                     // The totals are reset only after a line has actually been written. Skipped
                     // readings therefore accumulate into the next written row.
-                    if (!skipLine) totalPlugVals = new double[] { 0, 0, 0, double.MaxValue, double.MaxValue, double.MaxValue, double.MinValue, double.MinValue, double.MinValue };
+                    if (!skipLine) totalPlugVals = new double[,] { { 0, 0, 0, double.MaxValue, double.MaxValue, double.MaxValue, double.MinValue, double.MinValue, double.MinValue }, { 0, 0, 0, double.MaxValue, double.MaxValue, double.MaxValue, double.MinValue, double.MinValue, double.MinValue }, { 0, 0, 0, double.MaxValue, double.MaxValue, double.MaxValue, double.MinValue, double.MinValue, double.MinValue } };
                 }
             }
 

@@ -92,7 +92,7 @@ namespace PowerToolCmd.Tests
         public void CsvExport()
         {
             ToolRun r = new ToolRun().Monitor("HV", 4242, TwoSteps)
-                .Run("/TempDir=.", "/Trigger=ETY100C3000", "/SaveFile=run.pt5", "/Vout=3.30", "/NoExitWait");
+                .Run("/TempDir=.", "/Trigger=ETY100C3000", "/SaveFile=run.pt5", "/Vout=3.30", "/CaptureDataMask=0x7777", "/NoExitWait");
             Assert.Equal(0, r.ExitCode);
             string[] rows = File.ReadAllLines(Path.Combine(r.Dir, "run.csv"));
             Assert.StartsWith("Time (seconds),Main Avg Current (mA),Main Avg Power (mW),Main Avg Voltage (V),", rows[0]);
@@ -100,6 +100,13 @@ namespace PowerToolCmd.Tests
             Assert.Equal((samples + 99) / 100, rows.Length - 1);
             Assert.Equal(new[] { "0.0000", "10", "33", "3.3" }, rows[1].Split(',').Take(4));
             Assert.StartsWith("0.0200,", rows[2]);
+            // Each channel's Min and Max columns fold only that channel's currents.
+            string[] head = rows[0].Split(',');
+            var own = new[] { ("Main Min Current (mA)", "10", "100"), ("USB Min Current (mA)", "1", "2"), ("USB Max Current (mA)", "1", "2"),
+                              ("Aux Min Current (mA)", "0.5", "20"), ("Aux Max Current (mA)", "0.5", "20") };
+            foreach (string[] v in rows.Skip(1).Select(row => row.Split(',')))
+                foreach (var (column, low, high) in own)
+                    Assert.Contains(v[Array.IndexOf(head, column)], new[] { low, high });
         }
 
         [Fact]
