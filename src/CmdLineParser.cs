@@ -64,23 +64,19 @@ namespace PowerTool
 			{
 				// Switch names are matched on the upper-cased copy, but values are taken from the
 				// original argument so file names, trigger codes and serials keep their case. An
-				// empty argument would throw here when its first character is read.
-				string arg= args[i].ToUpper();
+				// empty argument goes on as a file name.
+				string arg= args[i].ToUpperInvariant();
 
                 // If first char of argument isn't '/' or '-', assume it's a filename, so
                 // prepend LOADFILE= to make argument more easily parsable in following code.
-                if (arg[0] == '/' || arg[0] == '-')
+                if (arg.StartsWith("/") || arg.StartsWith("-"))
                 {
                     arg = arg.Remove(0, 1);
                 }
                 else
                 {
                     // A bare argument becomes LOADFILE=NAME, so it goes through the load-file
-                    // branch, not the final else, and its value is read from the raw argument
-                    // after the first '='. A bare path without '=' therefore yields the whole
-                    // upper-cased argument only through arg, but the value read from args[i] is
-                    // the text after any '=' or the whole argument when there is none, since
-                    // IndexOf returns -1.
+                    // branch, not the final else, and its value is the whole raw argument.
                     arg = "LOADFILE=" + arg;
                 }
 
@@ -172,18 +168,30 @@ namespace PowerTool
 				else if( arg.StartsWith("TESTMINPOWER=") == true )
 				{
 					// The power limits use the invariant culture, so "12.5" parses the same on
-					// every locale; a malformed number throws out of ParseCmd uncaught.
-					g.testMinMainPower = float.Parse(args[i].Substring( args[i].IndexOf('=')+1 ), CultureInfo.InvariantCulture );
+					// every locale; a malformed number is a switch error.
+					if( !float.TryParse(args[i].Substring( args[i].IndexOf('=')+1 ), NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out g.testMinMainPower ) )
+					{
+						g.exitCode = ExitCode.CommandLineSwitchError;
+						passed = false;
+						Console.WriteLine("    Power parameter error: " + args[i]);
+						break;
+					}
 					flagParam |= flagTestMin;
 				}
 				else if( arg.StartsWith("TESTMAXPOWER=") == true	 )
 				{
-					g.testMaxMainPower = float.Parse(args[i].Substring( args[i].IndexOf('=')+1 ), CultureInfo.InvariantCulture );
+					if( !float.TryParse(args[i].Substring( args[i].IndexOf('=')+1 ), NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out g.testMaxMainPower ) )
+					{
+						g.exitCode = ExitCode.CommandLineSwitchError;
+						passed = false;
+						Console.WriteLine("    Power parameter error: " + args[i]);
+						break;
+					}
 					flagParam |= flagTestMax;
 				}
 				else if( arg.StartsWith( "LOADFILE=") == true) 
 				{
-					g.loadFileName = args[i].Substring( args[i].IndexOf('=')+1) ;
+					g.loadFileName = ( args[i].StartsWith("/") || args[i].StartsWith("-") ) ? args[i].Substring( args[i].IndexOf('=')+1) : args[i] ;
 					
 					// The existence check happens at parse time, so a file removed before the
 					// capture runs is not caught here.
@@ -274,9 +282,9 @@ namespace PowerTool
 					// come before /SAVEFILE, and a null serialNumber throws at this point.
 					g.saveFileName = g.tempDirectory + "\\" + g.serialNumber.ToString() + "\\" + args[i].Substring( args[i].IndexOf('=')+1 );
 					
-					// A path ending in pt4 stops parsing without setting passed to false or an
+					// A path ending in pt4, in any case, stops parsing without setting passed to false or an
 					// exit code, so the run later fails the missing-SAVEFILE check instead.
-					if( g.saveFileName.EndsWith("pt4") )
+					if( g.saveFileName.EndsWith("pt4", StringComparison.OrdinalIgnoreCase) )
 					{
 						Console.WriteLine("---------------------------------------------------------------");
 						Console.WriteLine("    pt4 filemode no longer supported.  Change SAVEFILE to .pt5 " );
@@ -491,7 +499,7 @@ namespace PowerTool
 			}
 
 			Console.WriteLine("------------------------------------------------------");
-			Console.WriteLine("ExitCode [{0}] \"{1}\"", ExitCode.Success , ExitCode.Success.ToString() );
+			Console.WriteLine("ExitCode [{0}] \"{1}\"", (int)ExitCode.Success , ExitCode.Success.ToString() );
 		}
 
 		public static void Usage()

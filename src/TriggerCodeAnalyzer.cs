@@ -30,7 +30,7 @@ namespace PowerTool
 
             errorFlag = false;
 
-            String _UpperCode = code.ToUpper();
+            String _UpperCode = code.ToUpperInvariant();
 
             try
             {
@@ -349,8 +349,10 @@ namespace PowerTool
                                     // sub-code, as in "DBA1.5".
                                     string AString = subStartCode[0].ToString();// 获得对比对象
                                     // Enum.Parse throws for a letter that is not a CaptureField
-                                    // name, and the outer catch reports it. The input was
-                                    // uppercased, so case does not matter.
+                                    // name, and the outer catch reports it; a digit, which
+                                    // Enum.Parse would take as a number, is thrown out first.
+                                    // The input was uppercased, so case does not matter.
+                                    if (!Char.IsLetter(subStartCode[0])) throw new FormatException(AString);
                                     CaptureField _field = (CaptureField)Enum.Parse(typeof(CaptureField), AString);
 
                                     switch (_field)
@@ -392,6 +394,7 @@ namespace PowerTool
                                         string BString = subStartCode1[0].ToString();
                                         // As with the field, an unknown condition letter throws
                                         // inside Enum.Parse and is caught by the outer handler.
+                                        if (!Char.IsLetter(subStartCode1[0])) throw new FormatException(BString);
                                         switch ((Condition)Enum.Parse(typeof(Condition), BString))
                                         {
                                             case Condition.A:
@@ -408,11 +411,11 @@ namespace PowerTool
                                                 break;
                                         }
 
-                                        // The threshold value is required after the condition
+                                        // The threshold value is required right after the condition
                                         // letter.
                                         string subStartCode2 = subStartCode1.Substring(1);
                                         //判断空格
-                                        if (!string.IsNullOrEmpty(subStartCode2))
+                                        if (!string.IsNullOrEmpty(subStartCode2) && (Char.IsNumber(subStartCode2[0]) || subStartCode2[0] == '.'))
                                         {
 
                                             // The threshold may contain a decimal point. It is
@@ -1385,9 +1388,9 @@ namespace PowerTool
                         {
                             stringBuilder.Append(TS.start.field);
                             stringBuilder.Append(TS.start.condition);
-                            // The threshold float is appended with the current culture's
-                            // formatting, while the parser reads it with invariant culture.
-                            stringBuilder.Append(TS.start.value);
+                            // The threshold is written as the parser reads it: invariant culture,
+                            // no exponent.
+                            stringBuilder.Append(TS.start.value.ToString("0.#########", CultureInfo.InvariantCulture));
                             break;
                         }
                     case StartType.E:
@@ -1445,7 +1448,7 @@ namespace PowerTool
                         {
                             stringBuilder.Append(TS.stop.field);
                             stringBuilder.Append(TS.stop.condition);
-                            stringBuilder.Append(TS.stop.value);
+                            stringBuilder.Append(TS.stop.value.ToString("0.#########", CultureInfo.InvariantCulture));
                             break;
                         }
                 }

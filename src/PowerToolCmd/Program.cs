@@ -12,12 +12,11 @@ namespace PowerToolCmd
 			System.Text.StringBuilder sb= new System.Text.StringBuilder("Unhandled exception(s) in PowerToolCommand:");
 			for (Exception ex = (Exception)args.ExceptionObject; ex != null; ex = ex.InnerException)
 				sb.AppendFormat("\r\n\r\nType={0}\r\nMessage={1}\r\nStack=\r\n{2}", ex.GetType().FullName, ex.Message, ex.StackTrace);
-			// Writing to the event log under this source name can itself throw if the source is
-			// not registered or the process lacks rights, in which case the console copy below is
-			// never written.
-			EventLog.WriteEntry("PowerToolCommand", sb.ToString(), EventLogEntryType.Error);
-
 			Console.WriteLine(sb.ToString());
+
+			// Writing to the event log under this source name can itself throw if the source is
+			// not registered or the process lacks rights, so the console copy comes first.
+			EventLog.WriteEntry("PowerToolCommand", sb.ToString(), EventLogEntryType.Error);
 		}
 
 		/// <summary>
@@ -91,10 +90,11 @@ namespace PowerToolCmd
 			
 			if( !string.IsNullOrEmpty(g.serialNumber) )
 			{
-				// A requested serial that is not in the enumerated list ends the run, returning 0
-				// rather than the stored exit code that is printed.
+				// A requested serial that is not in the enumerated list ends the run with
+				// UnableToFindHardware.
 				if(!dL.Contains(g.serialNumber))
 				{
+					g.exitCode = PowerTool.ExitCode.UnableToFindHardware;
 					Console.WriteLine("Cannot open device {0}.", g.serialNumber);
 					Console.WriteLine("Exit Code [{0}]",(int)g.exitCode);
 					if( !g.noExitWait )
@@ -102,7 +102,7 @@ namespace PowerToolCmd
 						Console.WriteLine("Please press Enter to exit...");
 						Console.ReadLine();
 					}
-					return 0;
+					return (int)g.exitCode;
 				}
 			}
 

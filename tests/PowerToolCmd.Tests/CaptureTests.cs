@@ -132,7 +132,7 @@ namespace PowerToolCmd.Tests
             Assert.Equal(0, r.ExitCode);
             Assert.True(File.Exists(Path.Combine(r.Dir, "4242", "run.pt5")));
             r.Run("/TempDir=.", "/Serial=999", "/Trigger=ETC1000", "/SaveFile=run.pt5", "/NoExitWait");
-            Assert.Equal(0, r.ExitCode);
+            Assert.Equal(1, r.ExitCode);
             Assert.Contains("Cannot open device 999.", r.Output);
             Assert.DoesNotContain("Controller: Run at Console", r.Output);
         }

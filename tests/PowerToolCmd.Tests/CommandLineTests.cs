@@ -44,6 +44,7 @@ namespace PowerToolCmd.Tests
                 (15, "Directory does not exist!", new[] { "/TempDir=no-such-folder" }),
                 (12, "Mode must be AUTO, ON, OFF, TRIGGER, or SYNC", new[] { "/USB=MAYBE" }),
                 (12, "You may only specify one of either /TESTMINPOWER or /TESTMAXPOWER.", new[] { "old.pt5", "/NoHardware", "/TestMinPower=1", "/TestMaxPower=2" }),
+                (12, "Power parameter error: /TestMaxPower=2mW", new[] { "old.pt5", "/NoHardware", "/TestMaxPower=2mW" }),
                 (12, "do not specify a serial number", new[] { "/NoHardware", "/Serial=1", "/Trigger=ETC10", "/SaveFile=a.pt5" }),
             };
             foreach (var c in cases)
