@@ -178,10 +178,10 @@ namespace PowerTool
                 1e6
             };
 
-            // Layout follows the fieldOrder groups of three: sums for the average fields, then
-            // minima seeded high, then maxima seeded low. A seed is replaced by the first real
-            // value.
-            double[] acc = { 0, 0, 0, double.MaxValue, double.MaxValue, double.MaxValue, double.MinValue, double.MinValue, double.MinValue };
+            // One row per channel in chanOrder, each laid out in the fieldOrder groups of three:
+            // sums for the average fields, then minima seeded high, then maxima seeded low. A
+            // seed is replaced by the first real value.
+            double[,] acc = { { 0, 0, 0, double.MaxValue, double.MaxValue, double.MaxValue, double.MinValue, double.MinValue, double.MinValue }, { 0, 0, 0, double.MaxValue, double.MaxValue, double.MaxValue, double.MinValue, double.MinValue, double.MinValue }, { 0, 0, 0, double.MaxValue, double.MaxValue, double.MaxValue, double.MinValue, double.MinValue, double.MinValue } };
 
             var pointsPerSample = g_setting.hwSampleRate;
             var pointsPerCalculation = (int)g_setting.swSampleRate;
@@ -344,16 +344,16 @@ namespace PowerTool
 
                                     var val = factor * thisMarkerValues[(int)idx[id]];
                                     if (j < 3)
-                                        acc[j] += val;
+                                        acc[i, j] += val;
                                     else if (j < 6)
                                     {
-                                        if (val < acc[j])
-                                            acc[j] = val;
+                                        if (val < acc[i, j])
+                                            acc[i, j] = val;
                                     }
                                     else
                                     {
-                                        if (val > acc[j])
-                                            acc[j] = val;
+                                        if (val > acc[i, j])
+                                            acc[i, j] = val;
                                     }
                                     
                                     if (skipPoint == false)
@@ -364,13 +364,12 @@ namespace PowerTool
                                             // by granularity. The first point is written alone, so
                                             // it is not divided.
                                             if (pointNumber != 1)
-                                                val = acc[j] / Params.granularity;
+                                                val = acc[i, j] / Params.granularity;
                                         }
                                         else
-                                            val = acc[j];
+                                            val = acc[i, j];
                                         val = Math.Round(val, 4);
-                                        var fmt = fieldUnits[j % 3];
-                                        fileWriter.Write("," + val.ToString(), fmt, CultureInfo.InvariantCulture);
+                                        fileWriter.Write("," + val.ToString(CultureInfo.InvariantCulture));
                                     }
                                 }
                             }
@@ -389,15 +388,14 @@ namespace PowerTool
                     {
                         // Accumulators reset only after a written row, so skipped points carry
                         // into the next written row.
-                        acc = new double[] { 0, 0, 0, double.MaxValue, double.MaxValue, double.MaxValue, double.MinValue, double.MinValue, double.MinValue };
+                        acc = new double[,] { { 0, 0, 0, double.MaxValue, double.MaxValue, double.MaxValue, double.MinValue, double.MinValue, double.MinValue }, { 0, 0, 0, double.MaxValue, double.MaxValue, double.MaxValue, double.MinValue, double.MinValue, double.MinValue }, { 0, 0, 0, double.MaxValue, double.MaxValue, double.MaxValue, double.MinValue, double.MinValue, double.MinValue } };
                     }
                 }
             }
-            catch (Exception)
+            finally
             {
+                fileWriter.Close();
             }
-
-            fileWriter.Close();
         }
 
         /// <summary>
@@ -431,8 +429,8 @@ namespace PowerTool
                     : Channel.Main;
 
                 var initialSample = true;
-                // Start of the next point. A blank sample jumps the reader here, so the words left
-                // in the current sample are never read as data.
+                // Start of the next point. A blank sample jumps the reader here and ends the point,
+                // so the words left in it are never read as data.
                 var afterBlankPoint = filePos + (pointsPerSample * sampleSize);
 
                 for (int i = 0; i < pointsPerSample; i++)
@@ -448,7 +446,7 @@ namespace PowerTool
                         {
                             sampleError = true;
                             g_setting.dataFile.ptReader.BaseStream.Position = filePos = afterBlankPoint;
-                            continue;
+                            break;
                         }
                             
                         // The low bit is the range flag and is cleared before scaling. Raw / 1000
@@ -481,7 +479,7 @@ namespace PowerTool
                         {
                             sampleError = true;
                             g_setting.dataFile.ptReader.BaseStream.Position = filePos = afterBlankPoint;
-                            continue;
+                            break;
                         }
                         var isShortRange = (currentRaw & 1) != 0;
                         currentRaw &= ~1;
@@ -508,7 +506,7 @@ namespace PowerTool
                         {
                             sampleError = true;
                             g_setting.dataFile.ptReader.BaseStream.Position = filePos = afterBlankPoint;
-                            continue;
+                            break;
                         }
 
                         var isShortRange = (currentRaw & 1) != 0;
@@ -540,7 +538,7 @@ namespace PowerTool
                         {
                             sampleError = true;
                             g_setting.dataFile.ptReader.BaseStream.Position = filePos = afterBlankPoint;
-                            continue;
+                            break;
                         }
                         // The two low bits carry the markers. Masking with 65532 clears them
                         // before the voltage is scaled.
@@ -620,9 +618,6 @@ namespace PowerTool
                     // Counts only samples that were fully read, since blank ones skip this step.
                     obs.sampleCount++;
                     initialSample = false;
-
-                    // Moves the blank-jump target along with each sample read.
-                    afterBlankPoint += pointsPerSample * DataFileOperator.Pt5SampleSize();
                 }
             }
             catch

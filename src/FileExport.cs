@@ -42,11 +42,14 @@ namespace PowerTool
             {
                 for (int i=0; i<debugArray.Count; i++)
                     writer.Write(debugArray[i] + "\n");
-                writer.Close();
             }
             catch
             {
                 System.Console.WriteLine("Can't write Debug output. Do you lack permissions to write that file?");
+            }
+            finally
+            {
+                writer.Close();
             }
         }
         
@@ -254,6 +257,7 @@ namespace PowerTool
                         else
                         {
                             float[] vals = new float[] { obs.minMainPower, obs.avgMainPower, obs.maxMainPower, obs.minMainCurrent, obs.avgMainCurrent, obs.maxMainCurrent, obs.minMainVoltage, obs.avgMainVoltage, obs.maxMainVoltage, obs.minUsbPower, obs.avgUsbPower, obs.maxUsbPower, obs.minUsbCurrent, obs.avgUsbCurrent, obs.maxUsbCurrent, obs.minUsbVoltage, obs.avgUsbVoltage, obs.maxUsbVoltage, obs.minAuxPower, obs.avgAuxPower, obs.maxAuxPower, obs.minAuxCurrent, obs.avgAuxCurrent, obs.maxAuxCurrent, obs.minAuxVoltage, obs.avgAuxVoltage, obs.maxAuxVoltage, obs.orMarker0 ? 1 : 0, obs.orMarker1 ? 1 : 0 };
+                            float[] readVals = (float[])vals.Clone();
 
                             if (!skipLine) 
                               writer.Write(lastTime.ToString(formatTimeStrings[Params.timeIndex], CultureInfo.InvariantCulture));
@@ -318,7 +322,7 @@ namespace PowerTool
                          
                             if (!skipLine) writer.WriteLine();
 
-                            lastVals = vals;
+                            lastVals = readVals;
                             isFirst = false;
                         }
                     }
@@ -362,10 +366,11 @@ namespace PowerTool
 
                 // nextPos is the resync point used when a sentinel is hit. It is the record
                 // position the loop jumps to in order to skip the rest of the current record.
-                long nextPos = filePos + pointsPerSample * sampleSize;
+                long nextPos;
 
                 for (int pt = 0; pt<pointsPerSample; pt++)
                 {
+                    nextPos = filePos + sampleSize;
                     if ((g_setting.captureDataMask & g_setting.chanMain) != 0)
                     {
                         int mainCurr = g_setting.dataFile.ptReader.ReadInt32();
@@ -569,8 +574,6 @@ namespace PowerTool
 
                     first = false;
 
-                    nextPos += pointsPerSample * DataFileOperator.Pt5SampleSize();
-
 
                 }
             }  catch { }
@@ -639,10 +642,11 @@ namespace PowerTool
                     Channel.Aux : Channel.Main;
                 bool first = true;
 
-                long nextPos = filePos + pointsPerSample * sampleSize;
+                long nextPos;
 
                 for (int pt = 0; pt<pointsPerSample; pt++)
                 {
+                    nextPos = filePos + sampleSize;
                     if ((g_setting.captureDataMask & g_setting.chanMain) != 0)
                     {
                         short mainCurr = g_setting.dataFile.ptReader.ReadInt16();
@@ -837,8 +841,6 @@ namespace PowerTool
                     obs.sampleCount++;
 
                     first = false;
-
-                    nextPos += pointsPerSample * DataFileOperator.Pt4SampleSize();
                 }
             }  catch { }
             
@@ -914,9 +916,9 @@ namespace PowerTool
                 binData.totalCount = sampleEnd - sampleStart;
 
                 DateTime captureDate = DateTime.FromBinary(binData.captureDate);
-                // The new capture date is moved forward by the start offset. For example, a start
-                // at sample 1000 at 500 Hz moves it by 2 s.
-                double timeSeconds = (double)sampleStart / swSampleRate;
+                // The new capture date is moved forward by the start offset, which counts hardware
+                // samples. For example, a start at sample 1000 at 5000 Hz moves it by 0.2 s.
+                double timeSeconds = (double)sampleStart / hwSampleRate;
                 binData.captureDate = captureDate.AddSeconds(timeSeconds).ToBinary();
 
                 PowerToolVersion toolVersion = g_setting.dataFile.GetFileVersion();
@@ -943,12 +945,15 @@ namespace PowerTool
 
                     double mainVoltageSum = 0;
                     double mainCurrentSum = 0;
+                    double mainPowerSum = 0;
 
                     double usbVoltageSum = 0;
                     double usbCurrentSum = 0;
+                    double usbPowerSum = 0;
 
                     double auxVoltageSum = 0;
                     double auxCurrentSum = 0;
+                    double auxPowerSum = 0;
 
                     // Because of the post-decrement with >= 0, this loop runs totalCount + 1
                     // times. A read past the end of the stream is caught and the loop continues.
@@ -974,6 +979,7 @@ namespace PowerTool
                                 {
                                     mainVoltageSum += samp.mainVoltage;
                                     mainCurrentSum += samp.mainCurrent;
+                                    mainPowerSum += samp.mainVoltage * samp.mainCurrent;
                                     writer.Write(pSample.mainCurrent);
                                 }
 
@@ -981,6 +987,7 @@ namespace PowerTool
                                 {
                                     usbVoltageSum += samp.usbVoltage;
                                     usbCurrentSum += samp.usbCurrent;
+                                    usbPowerSum += samp.usbVoltage * samp.usbCurrent;
                                     writer.Write(pSample.USBCurrent);
                                 }
 
@@ -988,6 +995,7 @@ namespace PowerTool
                                 {
                                     auxVoltageSum += samp.auxVoltage;
                                     auxCurrentSum += samp.auxCurrent;
+                                    auxPowerSum += samp.auxVoltage * samp.auxCurrent;
                                     writer.Write(pSample.AuxCurrent);
                                 }
 
@@ -1002,7 +1010,7 @@ namespace PowerTool
                     }
 
                     // Offsets 136 and 160 are header fields that hold the sample count. The
-                    // missing count and the per-channel voltage, current and product sums follow
+                    // missing count and the per-channel voltage, current and power sums follow
                     // offset 160.
                     writer.BaseStream.Position = 136;
                     writer.Write(total);
@@ -1012,15 +1020,15 @@ namespace PowerTool
 
                     writer.Write((float)mainVoltageSum);
                     writer.Write((float)mainCurrentSum);
-                    writer.Write((float)(mainVoltageSum * mainCurrentSum));
+                    writer.Write((float)mainPowerSum);
 
                     writer.Write((float)usbVoltageSum);
                     writer.Write((float)usbCurrentSum);
-                    writer.Write((float)(usbVoltageSum * usbCurrentSum));
+                    writer.Write((float)usbPowerSum);
 
                     writer.Write((float)auxVoltageSum);
                     writer.Write((float)auxCurrentSum);
-                    writer.Write((float)(auxVoltageSum * auxCurrentSum));
+                    writer.Write((float)auxPowerSum);
                 }
 
                 writer.Flush();
@@ -1038,7 +1046,8 @@ namespace PowerTool
         
         /// <summary>
         /// Same as WritePT4File, but it writes PT5 records. A PT4 source is converted sample by
-        /// sample, while PT5 record bytes are copied as they are. Errors are ignored silently.
+        /// sample, while PT5 record bytes are copied as they are. Any error is only printed to the
+        /// console.
         /// </summary>
         public static void WritePT5File(string fileName, ulong sampleStart, ulong sampleEnd, GlobalSetting g_setting)
         {
@@ -1056,7 +1065,7 @@ namespace PowerTool
                 binData.totalCount = sampleEnd - sampleStart;
 
                 DateTime captureDate = DateTime.FromBinary(binData.captureDate);
-                double timeSeconds = (double)sampleStart/swSampleRate;
+                double timeSeconds = (double)sampleStart/hwSampleRate;
                 binData.captureDate = captureDate.AddSeconds(timeSeconds).ToBinary();
 
                 PowerToolVersion toolVersion = g_setting.dataFile.GetFileVersion();
@@ -1083,12 +1092,15 @@ namespace PowerTool
 
                     double mainVoltageSum = 0;
                     double mainCurrentSum = 0;
+                    double mainPowerSum = 0;
 
                     double usbVoltageSum = 0;
                     double usbCurrentSum = 0;
+                    double usbPowerSum = 0;
 
                     double auxVoltageSum = 0;
                     double auxCurrentSum = 0;
+                    double auxPowerSum = 0;
 
                     while (sampleCount-- >= 0)
                     {
@@ -1114,18 +1126,21 @@ namespace PowerTool
                                 {
                                     mainVoltageSum += samp.mainVoltage;
                                     mainCurrentSum += samp.mainCurrent;
+                                    mainPowerSum += samp.mainVoltage * samp.mainCurrent;
                                 }
 
                                 if (samp.usbPresent)
                                 {
                                     usbVoltageSum += samp.usbVoltage;
                                     usbCurrentSum += samp.usbCurrent;
+                                    usbPowerSum += samp.usbVoltage * samp.usbCurrent;
                                 }
 
                                 if (samp.auxPresent)
                                 {
                                     auxVoltageSum += samp.auxVoltage;
                                     auxCurrentSum += samp.auxCurrent;
+                                    auxPowerSum += samp.auxVoltage * samp.auxCurrent;
                                 }
                             }
 
@@ -1152,15 +1167,15 @@ namespace PowerTool
 
                     writer.Write((float)mainVoltageSum);
                     writer.Write((float)mainCurrentSum);
-                    writer.Write((float)(mainVoltageSum * mainCurrentSum));
+                    writer.Write((float)mainPowerSum);
 
                     writer.Write((float)usbVoltageSum);
                     writer.Write((float)usbCurrentSum);
-                    writer.Write((float)(usbVoltageSum * usbCurrentSum));
+                    writer.Write((float)usbPowerSum);
 
                     writer.Write((float)auxVoltageSum);
                     writer.Write((float)auxCurrentSum);
-                    writer.Write((float)(auxVoltageSum * auxCurrentSum));
+                    writer.Write((float)auxPowerSum);
                 }
 
                 writer.Flush();
@@ -1168,7 +1183,10 @@ namespace PowerTool
                 g_setting.dataFile.ptReader.BaseStream.Position = srcOffset;
                 g_setting.selectionData.sampleCount = binData.totalCount;
             }
-            catch { }
+            catch (System.Exception e)
+            {
+                System.Console.WriteLine(e.Message);
+            }
         }
 
         /// <summary>

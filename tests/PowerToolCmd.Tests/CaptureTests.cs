@@ -107,6 +107,13 @@ namespace PowerToolCmd.Tests
             foreach (string[] v in rows.Skip(1).Select(row => row.Split(',')))
                 foreach (var (column, low, high) in own)
                     Assert.Contains(v[Array.IndexOf(head, column)], new[] { low, high });
+
+            // A 300-sample spike early in the capture: Max columns fall back once it has passed.
+            r.Monitor("HV", 4242, "9000 10\n300 100\n").Run("/TempDir=.", "/Trigger=ETY100C3000", "/SaveFile=spike.pt5", "/NoExitWait");
+            rows = File.ReadAllLines(Path.Combine(r.Dir, "spike.csv"));
+            string[] max = rows.Skip(1).Select(row => row.Split(',')[Array.IndexOf(rows[0].Split(','), "Main Max Current (mA)")]).ToArray();
+            Assert.Contains("100", max);
+            Assert.Equal("10", max.Last());
         }
 
         [Fact]
