@@ -110,6 +110,12 @@ namespace PowerTool
                     Console.ReadLine();
                 }
             }
+            else if (_device == null)
+            {
+                // /NoHardware with no file to load: there is no device to capture from.
+                setting.exitCode = ExitCode.UnableToFindHardware;
+                Console.WriteLine("Exit Code [{0}] ({1})", (int)setting.exitCode, setting.exitCode);
+            }
             else
             {
                 _device.OpenDevice(setting.serialNumber);
@@ -337,7 +343,10 @@ namespace PowerTool
 
             if (!_setting.keepPower)
             {
-                _device.SetVout(0);
+                if (_device.checkFirmwareRevision)
+                    _device.SetHvVout(0);
+                else
+                    _device.SetVout(0);
             }
             return f;
         }
@@ -543,7 +552,7 @@ namespace PowerTool
                 }
 
                 // iMax stays 0 when iInput exceeds iHWRate, which makes iMin the choice.
-                if ((iMax - iInput) > (iInput - iMin))
+                if (iMax == 0 || (iMax - iInput) > (iInput - iMin))
                     iCalInput = iMin;
                 else
                     iCalInput = iMax;
@@ -831,10 +840,10 @@ namespace PowerTool
                 {
                     if (_device != null)
                     {
-                        HandleData(_device,_device._DataQueue.Count);
-                        // The event is reset only after the queue is drained, so packets that
+                        // The event is reset before the queue is drained, so packets that
                         // arrive during HandleData are picked up on the next pass.
                         Win32.ResetEvent(_setting._event);
+                        HandleData(_device,_device._DataQueue.Count);
                     }
                 }
             }
@@ -1317,8 +1326,8 @@ namespace PowerTool
                 case Condition.A: bFlag = newValue >= _value; break;
                 case Condition.B: bFlag = newValue <= _value; break;
                 case Condition.C: bFlag = newValue - _lastValue > _value; break;
-                // Fires only on a fall that is positive but smaller than _value.
-                case Condition.D: bFlag = (_lastValue - newValue < _value && _lastValue - newValue > 0); break;
+                // Fires on a fall larger than _value, as C does on a rise.
+                case Condition.D: bFlag = _lastValue - newValue > _value; break;
                 default: break;
             }
 

@@ -420,7 +420,7 @@ namespace PowerTool
                 _mainFineZeroOffset = _d._statusPacket.mainFineZeroOffset;
                 _mainCoarseZeroOffset = _d._statusPacket.mainCoarseZeroOffset;
                 _usbFineZeroOffset = _d._statusPacket.USBFineZeroOffset;
-                _usbCoarseZeroOffset = _d._statusPacket.usbCoarseResistorOffset;
+                _usbCoarseZeroOffset = _d._statusPacket.USBCoarseZeroOffset;
             }
             else
             {
@@ -799,6 +799,7 @@ namespace PowerTool
                         if (_syncCounter >= samplerate - 1 && !thisisidle)
                         {
                             _lastMarker1 = false;
+                            _sampleCount = 0;
                             return 0;
                         }
                         else
@@ -1028,9 +1029,9 @@ namespace PowerTool
         static short MaxDeviation(ref ArrayList array)
         {
             short ret = 0;
-            foreach (short val in array)
+            foreach (int val in array)
                 if (val > ret)
-                    ret = val;
+                    ret = (short)val;
             return ret;
         }
 
@@ -1467,10 +1468,9 @@ namespace PowerTool
                         break;
                 }
 
-                // Gap-filler points for dropped observations are queued inside the per-observation
-                // loop. A packet with several observations and a nonzero gap therefore adds the
-                // fillers once per observation.
-                if (_newDfp)
+                // Gap-filler points for dropped observations are queued once per packet, with its
+                // first observation.
+                if (_newDfp && i == 0)
                 {
                     lock (_newDfpList)
                     {
@@ -1481,7 +1481,7 @@ namespace PowerTool
                     }
                 }
 
-                if (_calibratedObs)
+                if (_calibratedObs && i == 0)
                 {
                     lock (_calObsList)
                     {

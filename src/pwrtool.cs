@@ -151,7 +151,7 @@ namespace PowerTool // Utils for PowerTools-specific functions
 
         public override bool Equals(object obj)
         {
-            return (this == (PowerToolVersion)obj);
+            return obj is PowerToolVersion && (this == (PowerToolVersion)obj);
         }
 
         /// <summary>

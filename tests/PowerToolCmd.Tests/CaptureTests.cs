@@ -67,6 +67,9 @@ namespace PowerToolCmd.Tests
             r.Run("/TempDir=.", "/Trigger=ETEEA50A500", "/SaveFile=c.pt5", "/NoExitWait");
             Assert.Contains("Stop:After trigger over.", r.Output);
             Assert.InRange(Stopped(r), 12000 + 500, 12500 + 500);
+            // Stop when average current falls by more than 50 mA: the 100 to 10 mA step, 2500 in.
+            r.Monitor("HV", 4242, "10000 100\n10000 10\n").Run("/TempDir=.", "/Trigger=ETEED50", "/SaveFile=d.pt5", "/NoExitWait");
+            Assert.InRange(Stopped(r), 2000, 3000);
         }
 
         [Fact]
