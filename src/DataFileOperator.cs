@@ -114,6 +114,7 @@ namespace PowerTool
             {
                 System.Console.Beep();
                 System.Console.WriteLine(exc.Message);
+                throw;
             }
         }
 
@@ -1042,7 +1043,6 @@ namespace PowerTool
                                     marker0 = ( rawInt & 1 ) != 0;
                                     rawInt &= ~1;
                                     float val = rawInt / 1000.0f;
-                                    if (marker0) val *= 250;
                                     mainCurrentAvg += val;
                                     mainCurrentMin = Math.Min(mainCurrentMin, val);
                                     mainCurrentMax = Math.Max(mainCurrentMax, val);
@@ -1057,7 +1057,6 @@ namespace PowerTool
                                     marker0 = (rawInt & 1) != 0;
                                     rawInt = rawInt & ~1;
                                     float val = rawInt / 1000.0f;
-                                    if (marker0) val *= 250;
                                     usbCurrentAvg += val;
                                     usbCurrentMin = Math.Min(usbCurrentMin, val);
                                     usbCurrentMax = Math.Max(usbCurrentMax, val);
@@ -1072,7 +1071,6 @@ namespace PowerTool
                                     marker0 = (rawInt & 1) != 0;
                                     rawInt = rawInt & ~1;
                                     float val = rawInt / 1000.0f;
-                                    if (marker0) val *= 250;
                                     auxCurrentAvg += val;
                                     auxCurrentMin = Math.Min(auxCurrentMin, val);
                                     auxCurrentMax = Math.Max(auxCurrentMax, val);
@@ -1087,7 +1085,7 @@ namespace PowerTool
                                     marker0Min = marker0Min || (rawUInt & 1) != 0;
                                     marker0Max = marker0Max || (rawUInt & 2) != 0;
                                     rawUInt = rawUInt & 0xFFFC;
-                                    float val = rawUInt * 62.5f / 1.0e6f;
+                                    float val = rawUInt * 62.5f / 1.0e6f * 4;
                                     switch (_voltageSelector)
                                     {
                                         case Channel.Main:
@@ -1567,7 +1565,7 @@ namespace PowerTool
                     pt3Reader.ReadBytes(buf[0]).CopyTo(buf, 1);
                     pktSz = buf[0] + 1;
                 }
-                else pt3Reader.BaseStream.Position = curPos;
+                else pt3Reader.BaseStream.Position = curPos - 1;
             }
             return pktSz;
         }
@@ -1970,8 +1968,7 @@ namespace PowerTool
         {
             try
             {
-                uint argc = Pt5SampleSize() / 2u;
-                uint total = sampleCount * argc;
+                uint total = sampleCount;
                 if (pt5Writer != null)
                 {
                     long prPos = pt5Writer.BaseStream.Position;
@@ -2354,7 +2351,6 @@ namespace PowerTool
                     bool marker0 = ( tmp & 1 ) != 0;
                     pt4sample.mainCurrent = ConvertToPt4Sample(tmp);
                     sample.mainCurrent = (tmp & ~1) / 1000f;
-                    if (marker0) sample.mainCurrent *= 250.0;
                 }
             }
             if (sample.usbPresent)

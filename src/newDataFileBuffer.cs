@@ -152,7 +152,7 @@ namespace PowerTool
 				while (entry < this.queue.Count)
 				{
 					PowerTool.newDataFilePoint item = (PowerTool.newDataFilePoint)this.queue[entry];
-					if (pointIndex >= pointTotal + item.RepeatCount)
+					if (pointIndex >= pointTotal + Math.Max(1, (int)item.RepeatCount))
 					{
 						pointTotal = pointTotal + Math.Max(1, (int)item.RepeatCount);
 						entry++;
@@ -213,9 +213,10 @@ namespace PowerTool
 
 		public void SyncCopyObject(PowerTool.newDataFileBuffer toBuffer)
 		{
-			// The lock is taken on the destination's current queue object, which CopyTo then
-			// replaces.
-			lock (toBuffer.queue)
+			// The lock is taken on the destination itself, since CopyTo replaces its queue object,
+			// and on the source queue while it is copied.
+			lock (toBuffer)
+			lock (this.queue)
 			{
 				this.CopyTo(toBuffer);
 			}

@@ -75,6 +75,8 @@ namespace PowerTool
                     // already be packed.
                     if (flag)
                     {
+                        if (j >= dataArray.Length)
+                            break;
                         point[i++] = dataArray[j];
                     }
                     else

@@ -137,6 +137,10 @@ namespace PowerToolCmd.Tests
         public void MonitorChosenBySerial()
         {
             ToolRun r = new ToolRun().Monitor("HV", 4242, TwoSteps);
+            // The serial's folder does not exist yet: the capture file cannot be written.
+            r.Run("/TempDir=.", "/Serial=4242", "/Trigger=ETC1000", "/SaveFile=run.pt5", "/NoExitWait");
+            Assert.Equal(4, r.ExitCode);
+            Assert.Contains("Exit Code [4] (CaptureFileWriteError)", r.Output);
             Directory.CreateDirectory(Path.Combine(r.Dir, "4242"));
             r.Run("/TempDir=.", "/Serial=4242", "/Trigger=ETC1000", "/SaveFile=run.pt5", "/NoExitWait");
             Assert.Equal(0, r.ExitCode);
