@@ -168,6 +168,7 @@ namespace PowerTool
                 {
                     _statusPacket = this._state.fillStatusPacket(this, _statusPacket);
                     updateScales();
+                    received = true;
                 }
             }
             else
@@ -943,8 +944,8 @@ namespace PowerTool
             return retval;
         }
         /// <summary>
-        /// Applies only on the newer protocol, retrying with a purge. The result is never assigned,
-        /// so it always returns false.
+        /// Applies only on the newer protocol, retrying with a purge, and returns whether the
+        /// device took it.
         /// </summary>
         public bool setCalibrationOnlyMode(CalibrationOnlyMode mode)
         {
@@ -959,7 +960,8 @@ namespace PowerTool
                     int i = 0;
                     for (;;)
                     {
-                        if (_state.SetCalibrationOnlyMode(this, mode))
+                        retval = _state.SetCalibrationOnlyMode(this, mode);
+                        if (retval)
                             break;
                         if (++i > 3)
                             break;
@@ -1598,7 +1600,9 @@ namespace PowerTool
             _PacketQueue.Clear();
             bool retval = false;
             // This is an auto-reset event that ReadThreadProcTwo waits on. It is created again on
-            // every start.
+            // every start, and the previous start's event is closed.
+            if (_BulkHandle != IntPtr.Zero)
+                Win32.CloseHandle(_BulkHandle);
             _BulkHandle = Win32.CreateEvent(IntPtr.Zero, false, false, "ReadRequestSent");
             _runFlag = true;
             if (checkFirmwareRevision)
@@ -1658,7 +1662,7 @@ namespace PowerTool
             _stopping = true;
             _runFlag = false;
             if (_thread != null)
-                if (Thread.CurrentThread.ThreadState == System.Threading.ThreadState.Running)
+                if (Thread.CurrentThread != _thread)
                     _thread.Join(1000);
             return true;
         }
@@ -1993,10 +1997,6 @@ namespace PowerTool
                 {
                     ret = _state.ReadPacket(this, ref buf, (int)_packetTimeout); //this is typically 1000ms fixed timeout, this function call appears to cause of the delay of samples sometime.
 
-                    // ret is cleared right after the read, so the ret < 0 branch below can never
-                    // run on a read failure. Only errors from HandleReceived reach HandleError in
-                    // this loop.
-                    ret = 0;
                     if (!_runFlag || _stopping)
                     {
                         break;
@@ -2138,9 +2138,8 @@ namespace PowerTool
 
                 for (i = 0; i < Count; i++)
                 {
-                    // Only the first 63 bytes of each 64-byte record are copied. Byte 63 of
-                    // m_RxBuf keeps its value from the previous record.
-                    for (j = 0; j < 63; j++)
+                    // All 64 bytes of each record are copied.
+                    for (j = 0; j < 64; j++)
                     {
                         m_RxBuf[j] = m_RxTransferBuffers[i * 64 + j];
                     }

@@ -54,6 +54,7 @@ namespace PowerTool
 				if (path[i] >= '0' && path[i]<='9')
 				id = id * 10 + (uint)(path[i] - '0');
 
+			d._HVPMProtcol = false;
 			d._handle = pmapi.Open(id);
 			if(d._handle == Win32.INVALID_HANDLE_VALUE)
 			{

@@ -52,8 +52,8 @@ namespace PowerTool
 
 			if(status > 0)
 			{ 
-				buf = new byte[mybuf[0]+1];
-				Array.Copy(mybuf, buf, mybuf[0]+1);
+				buf = new byte[Math.Min(mybuf[0]+1, mybuf.Length)];
+				Array.Copy(mybuf, buf, buf.Length);
 
 			}
 			else

@@ -34,8 +34,8 @@ namespace PowerTool
 			{
 				// The first byte holds the payload length, so the copy keeps that byte plus the
 				// length; a first byte of 10 gives an 11-byte packet.
-				buf = new byte[b2[0] + 1];
-				Array.Copy(b2, buf, b2[0] + 1);
+				buf = new byte[Math.Min(b2[0] + 1, b2.Length)];
+				Array.Copy(b2, buf, buf.Length);
 			}
 			else if (err == pmapi.ERROR_IO_PENDING)
 			{

@@ -73,11 +73,11 @@ namespace PowerTool
 				return status;
 			}
 
-			// A packet with a bad length gets no error code here and falls through with its length
-			// as status.
+			// A packet with a bad length is reported as such.
 			if (!Protocol.ValidPacketLength(buf))
 			{
-				 
+				status = INVALID_PACKET_LENGTH;
+				buf = null;
 			}
             else
             {
@@ -289,7 +289,7 @@ namespace PowerTool
 		}
 		public override bool SetUSBVoltageChannel(Device d)
 		{
-            return (pmapi.SendSetPacket(d, pmapi.Operation.setVoltageChannel, 0, 1) != 0);
+            return (pmapi.SendSetPacket(d, pmapi.Operation.setVoltageChannel, 2, 1) != 0);
 		}
 		/// <summary>
 		/// The signed offset goes out as its two's-complement byte, so -1 is sent as 0xFF.
