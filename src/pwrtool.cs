@@ -844,14 +844,13 @@ namespace PowerTool // Utils for PowerTools-specific functions
             // if one of them is missing, we take the other with final adjusted sampleCount
             else if ((obs1.isMissing) && (!obs2.isMissing))
             {   // obs1 missing, obs2 not
-                // result refers to obs2 itself rather than a copy, so the count is added to obs2's
-                // own field.
-                result = (obs2);
+                // result is a copy of obs2, so obs2 itself keeps its count.
+                result = new CalibratedObs(obs2);
                 result.sampleCount += obs1.sampleCount;
             }
             else if ((!obs1.isMissing) && (obs2.isMissing))
             {   // obs2 missing, obs1 not
-                result = (obs1);
+                result = new CalibratedObs(obs1);
                 result.sampleCount += obs2.sampleCount;
             }
             // else both are not missing
