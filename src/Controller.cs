@@ -131,7 +131,6 @@ namespace PowerTool
                     _device.SetUsbPassthroughMode(setting.cmdPassthroughMode);
                 }
 
-                //<rfc:3.4 Defining Start>
                 if (setting.startWithVout)
                 {
                     if (g_device.checkFirmwareRevision)
@@ -166,15 +165,12 @@ namespace PowerTool
                         }
                     }
                 }
-                //<rfc:3.4 Defining End>
 
 
-                //<rfc:4.1 Self-Triggered Capture Defined Start>
                 if (!string.IsNullOrEmpty(setting.saveFileName) && StartWithTrigger(setting.triggerSettingStruct))
                 {
                     WaitForCompleted();
                 }
-                //<rfc:4.1 Self-Triggered Capture Defined End>
 
                 Console.WriteLine("Exit Code [{0}] ({1})", (int)setting.exitCode, setting.exitCode);
 
@@ -216,7 +212,6 @@ namespace PowerTool
             string fileName = "";
             if (_setting.dataFile == null)
             {
-                //</rfc:3.1 Configuring File Output>
 
                 PowerToolBinData newData = new PowerToolBinData();
                 // Fill new file configurational information
@@ -289,7 +284,6 @@ namespace PowerTool
 
             CalTriggerClass(ref _setting.trggStart, ref _setting.trggStop, ts);
 
-            //<rfc:3.2 Setting Sample Rate>
             _device.StartCapture(_device._hwSampleRate / g_rate);
 
             _setting.captureDate = DateTime.Now.ToBinary();
@@ -412,7 +406,6 @@ namespace PowerTool
          *      Summary:
          * Functions:
          * */
-        //<rfc:4.1 Capture Start Defined Start>
         public bool StartWithTrigger(TriggerSetting settings)
         {
             _device = Device.Instance();
@@ -438,7 +431,6 @@ namespace PowerTool
             if (!_setting.tempDirectory.Substring(_setting.tempDirectory.Length - 1).Equals("\\"))
                 _setting.tempDirectory += '\\';
             // create the file
-            //<rfc:3.1 Configuring File Output>
             // Fill in Fields
 
             UInt16 captureDataMaskBak = _setting.captureDataMask;
@@ -471,11 +463,9 @@ namespace PowerTool
                 }
             }
 
-            // <rfc:5.5.1 Create CSV file>
             _setting.captureSample = new CaptureSample();
             // Gives the number of hardware samples in each saved sample.
             _setting.captureSample.sampleRate = _setting.hwSampleRate / _setting.swSampleRate;
-            //</rfc:5.5.1>
             TriggerSetting ts = _setting.triggerSettingStruct;
 
             CalTriggerClass(ref _setting.trggStart, ref _setting.trggStop, ts);
@@ -519,7 +509,6 @@ namespace PowerTool
                 trggStop.SamplesAfter = ts.stop.afterNum;
 
         }
-        //</rfc:4.1 Capture Start Defined End>
 
         public static int calClosestValueOfSampleRate(int iHWRate, int iInput)
         {
@@ -567,7 +556,6 @@ namespace PowerTool
         /*
          *      Summary: write packets into file
          */
-        //<rfc:4.3.1 File Defined Start>
         public void SaveThread()
         {
             while (runSaveThread == true)
@@ -794,7 +782,6 @@ namespace PowerTool
             }
 
         }
-        //</rfc:4.3.1 File Defined End>
 
         private void WritePaddedString(BinaryWriter wr, string str, byte maxLen)
         {
@@ -1070,7 +1057,6 @@ namespace PowerTool
     {
         public abstract bool IsOK(newDataFilePoint dfp, bool marker);
 
-        //<rfc:4.1 IsOK Defined Start>
         public bool CurState
         {
             get
@@ -1141,7 +1127,6 @@ namespace PowerTool
                 return newBuffer;
             }
         }
-        //<rfc:4.1 IsOK Defined End>
 
         protected bool bFlag = false;
 
@@ -1213,9 +1198,7 @@ namespace PowerTool
             return iRet;
         }
     }
-    //</rfc:4.1 Trgg Defined End>
 
-    //<rfc:4.1 TrggManual Defined Start>
     /*
      *      Summary:
      * class TrggManual:
@@ -1239,9 +1222,7 @@ namespace PowerTool
             return bFlag;
         }
     }
-    //</rfc:4.1 TrggManual Defined End>
 
-    //<rfc:4.1 TrggMarker Defined Start>
     /*
      *      Summary: 
      * class TrggMarker
@@ -1266,10 +1247,8 @@ namespace PowerTool
             return bFlag;
         }
     }
-    //</rfc:4.1 TrggMarker Defined End>
 
 
-    //<rfc:4.1 TrggCondition Defined Start>
     /*
      *      Summary:
      * class TrggCondition:
@@ -1341,9 +1320,7 @@ namespace PowerTool
             return bFlag;
         }
     }
-    //</rfc:4.1 TrggCondition Defined End>
 
-    //<rfc:4.1 TrggSamples Defined Start>
     /*
      *      Summary:
      * class TrggSamples:
