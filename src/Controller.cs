@@ -144,7 +144,7 @@ namespace PowerTool
                             setting.voutEnable = true;
                             // Firmware with the newer revision takes the voltage as fixed point
                             // with 20 fractional bits; e.g. 5.0 V becomes 5242880.
-                            int vout = (int)(setting.vout * 1048576f);
+                            int vout = (int)(setting.vout * Parameters.FLOAT_TO_INT_SCALING_FACTOR);
                             g_device.SetHvVout(vout);
                         }
                     }
@@ -269,7 +269,7 @@ namespace PowerTool
             {
                  if (_device.checkFirmwareRevision)
                  {
-                     int vout100mv = Convert.ToInt32(_setting.vout * 1048576f);
+                     int vout100mv = Convert.ToInt32(_setting.vout * Parameters.FLOAT_TO_INT_SCALING_FACTOR);
                      _device.SetHvVout(vout100mv);
                  }
                  else

@@ -85,7 +85,7 @@ namespace PowerTool
         /// Newer protocol means firmware of at least 0x15 with the LV override off, or any
         /// HV-protocol unit. The HV flag wins over the override.
         /// </summary>
-        public bool checkFirmwareRevision { get { return !(_firmwareVersion < 0x15 || _forceLvBehavior) || _HVPMProtcol; } }
+        public bool checkFirmwareRevision { get { return !(_firmwareVersion < _minFirmwareVersion || _forceLvBehavior) || _HVPMProtcol; } }
         public bool checkHardwareModel    { get { return this._statusPacket.hardwareModel == 2; } }
         public byte[] statusBuffer = new byte[0x80];
         public pmapi.StatusPacket _statusPacket = new pmapi.StatusPacket();
@@ -124,7 +124,7 @@ namespace PowerTool
         public bool debugReadPacket(ref byte[] buf)
         {
             buf = null;
-            bool retval = (_state.ReadPacket(this, ref buf, 1000) >= 1);
+            bool retval = (_state.ReadPacket(this, ref buf, (int)DEFAULT_TIMEOUT) >= 1);
             return retval;
         }
         #endregion
@@ -211,7 +211,7 @@ namespace PowerTool
                             }
                             else
                             {
-                                HandleError(-12);
+                                HandleError(State.SETNULL_RTN_FALSE);
                             }
                         }
 
@@ -225,7 +225,7 @@ namespace PowerTool
 
                         if (++i > 3)
                         {
-                            HandleError(-12);
+                            HandleError(State.SETNULL_RTN_FALSE);
                             break;
                         }
                         pmapi.Purge(_handle);
@@ -379,11 +379,11 @@ namespace PowerTool
                     if (mode == UsbPassthroughMode.Auto)
                         SetUsbPassthroughMode(UsbPassthroughMode.On);
                     // Only zeroCal and refCal samples are passed to the engine. They arrive either
-                    // as sample packets or as packets whose id equals MAX_DEVICE (0x20), and the
+                    // as sample packets or as packets whose id is 0x20, and the
                     // drain stops at the first GetPacket timeout.
                     if (pmapi.SendStartPacket(_handle, 200, 500) != 0)
                     {
-                        while (pmapi.GetPacket(_handle, buf, 1000) != 0)
+                        while (pmapi.GetPacket(_handle, buf, DEFAULT_TIMEOUT) != 0)
                         {
                             if (pmapi.IsValidPacket(buf))
                             {
@@ -398,7 +398,7 @@ namespace PowerTool
                                                 break;
                                         }
                                         break;
-                                    case (pmapi.PacketType)MAX_DEVICE:
+                                    case (pmapi.PacketType)0x20:
                                         switch ((pmapi.SampleType)buf[(int)pmapi.observation_cal.sequence])
                                         {
                                             case pmapi.SampleType.zeroCal:
@@ -888,7 +888,7 @@ namespace PowerTool
             byte[] buf = null;
             if (_state is Disconnect)
                 return false;
-            if (value == (UsbPassthroughMode)255)
+            if (value == UsbPassthroughMode.Invalid)
                 return false;
             bool retval = false;
             int ret = 0;
@@ -1525,7 +1525,7 @@ namespace PowerTool
                                 continue;
                             }
                             else
-                                HandleError(-12);
+                                HandleError(State.SETNULL_RTN_FALSE);
                         }
                         if ((ret = _state.ReadPacket(this, ref buf, (int)DEFAULT_TIMEOUT)) < 0 || buf == null)
                         {
@@ -1682,7 +1682,7 @@ namespace PowerTool
                     sampleChannel = 2;
                     break;
             }
-            pmapi.SendSetPacket(_handle, (pmapi.Operation)(byte)MAX_DEVICE, sampleChannel, 1);
+            pmapi.SendSetPacket(_handle, (pmapi.Operation)0x20, sampleChannel, 1);
             return true;
         }
         #endregion
@@ -1835,7 +1835,7 @@ namespace PowerTool
                     _PMStatus = Protocol.PickupPMStatus(buf);
                     _statusPacket = pmapi.MakeStatusPacket(buf);
                     Array.Copy(buf, statusBuffer, buf[0] + 1);
-                    ret = -7;
+                    ret = State.STATUS_RECEIVED;
                 }
                 else if (type == PacketType.Current || type == PacketType.CalibRef ||
                     type == PacketType.CalibZero)
@@ -1852,9 +1852,9 @@ namespace PowerTool
                     if (status != NotificationStatus.Null)
                     {
                         if (status == NotificationStatus.SequenceNumberError)
-                            ret = -8;
+                            ret = State.IN_SAMPLE_SEQ_ERR;
                         else
-                            ret = -11;
+                            ret = State.MEASUREMENT_COUNT;
                     }
                     else
                     {
@@ -1863,11 +1863,11 @@ namespace PowerTool
                         // queued under either bit.
                         if ((inform_field & 0x20) != 0)
                         {
-                            ret = -9;
+                            ret = State.NOT_AT_VOLTAGE;
                         }
                         else if ((inform_field & 0x40) != 0)
                         {
-                            ret = -10;
+                            ret = State.TEMP_CHANGED;
                         }
                         if (type == PacketType.Current)
                         {
@@ -1895,23 +1895,23 @@ namespace PowerTool
             bool retval = false;
             switch(errorCode)
             {
-                case -13:
-                case -6:
-                case -5:
-                case -4:
-                case -1:
-                case 0:
+                case State.INVALID_PACKET_LENGTH:
+                case State.READ_UNRECOGNIZED:
+                case State.READ_ERR_PK_TYPE:
+                case State.READ_CSERROR:
+                case State.READ_TIMEOUT:
+                case State.READ_NULL:
                     StopCapture();
                     retval = false;
                     break;
-                case -12:
-                case -7:
+                case State.SETNULL_RTN_FALSE:
+                case State.STATUS_RECEIVED:
                     retval = false;
                     break;
-                case -11:
-                case -10:
-                case -9:
-                case -8:
+                case State.MEASUREMENT_COUNT:
+                case State.TEMP_CHANGED:
+                case State.NOT_AT_VOLTAGE:
+                case State.IN_SAMPLE_SEQ_ERR:
                     retval = true;
                     break;
                 default:
@@ -1920,16 +1920,16 @@ namespace PowerTool
             }
             switch (errorCode)
             {
-                case -13:
+                case State.INVALID_PACKET_LENGTH:
                     NotifyStatus(NotificationStatus.InvalidPacketLength);
                     break;
-                case -12:
+                case State.SETNULL_RTN_FALSE:
                     NotifyStatus(NotificationStatus.SentPacketError);
                     break;
-                case -4:
+                case State.READ_CSERROR:
                     NotifyStatus(NotificationStatus.ChecksumError);
                     break;
-                case -1:
+                case State.READ_TIMEOUT:
                     NotifyStatus(NotificationStatus.Disconnected);
                     break;
             }
@@ -1991,7 +1991,7 @@ namespace PowerTool
                     // read that signals _BulkHandle. ReadThreadProcTwo does the actual draining,
                     // so this thread never touches the queues on this path.
                     pmapi.PM_SendUSBStartPacket(this, pmapi.Operation.sendStatus, 1250, uint.MaxValue); //actually this sets the data rate of board in bulk mode.
-                    Win32.StartReading(_handle, 0x81, _BulkHandle); //this is a USBIO function call.
+                    Win32.StartReading(_handle, _inPipe, _BulkHandle); //this is a USBIO function call.
                 }
                 else
                 {
@@ -2022,11 +2022,11 @@ namespace PowerTool
                     if (buf != null)
                     {
                         // Drop counters are read only from observation packets, or packets whose
-                        // id equals MAX_DEVICE (0x20), when the low two bits of the sequence byte
+                        // id is 0x20, when the low two bits of the sequence byte
                         // are zero.
                         if ((((buf[(int)pmapi.vital.PacketId] & (int)pmapi.vital.PacketIdMask) == (int)pmapi.PacketType.observation) &&
                         ((buf[(int)pmapi.observation_cur.sequence] & 0x03) == 0)) ||
-                        (((buf[(int)pmapi.vital.PacketId] & (int)pmapi.vital.PacketIdMask) == (byte)MAX_DEVICE) &&
+                        (((buf[(int)pmapi.vital.PacketId] & (int)pmapi.vital.PacketIdMask) == 0x20) &&
                         ((buf[(int)pmapi.observation_cur.sequence] & 0x03) == 0)))
                         {
                             ushort cur_droppedObs = buf[(int)pmapi.observation_cur.drops];
@@ -2082,7 +2082,7 @@ namespace PowerTool
                 {
                     while ((ulRetVal = pmapi.GetPacket(_handle, get_buf, DEFAULT_TIMEOUT)) != 0)
                     {
-                        if (get_buf[1] == 16)
+                        if (get_buf[1] == (int)pmapi.PacketType.oldStatus)
                         {
                             break;
                         }

@@ -245,10 +245,9 @@ namespace PowerTool
         public UsbPassthroughMode usbPassthroughMode = UsbPassthroughMode.Auto;
 
         /// <summary>
-        /// 0xFF is not a named mode; it serves as a marker for "no passthrough mode given on the
-        /// command line".
+        /// Invalid marks that no passthrough mode was given on the command line.
         /// </summary>
-        public UsbPassthroughMode cmdPassthroughMode = (UsbPassthroughMode)0xFF;
+        public UsbPassthroughMode cmdPassthroughMode = UsbPassthroughMode.Invalid;
         
         // Keep track of the device scanning state.
         public bool deviceScanningState = true;

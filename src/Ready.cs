@@ -60,7 +60,7 @@ namespace PowerTool
 			{
 				if (error == Win32.ERROR_IO_PENDING)
 				{ 
-                    status = -1;
+                    status = READ_TIMEOUT;
 				}
 				else
 				{ 
@@ -164,14 +164,14 @@ namespace PowerTool
             {
                 if (error == Win32.ERROR_IO_PENDING)
                 {
-                    status = -1;
+                    status = READ_TIMEOUT;
                 }
                 else
                 {
                     status = READ_CANCELIO;
                     // force our handle to cancel (doesn't seem to matter)
                     Win32.CancelIo(d._handle);
-                    Win32.WinUsb_FlushPipe(d._handle, 129);
+                    Win32.WinUsb_FlushPipe(d._handle, d._inPipe);
                 }
             }
             mybuf = null;

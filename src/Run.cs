@@ -41,7 +41,7 @@ namespace PowerTool
 			{
 				// The timeout was exceeded. Look ahead to see if
 				// the pended read is still there.
-				retval = -1;
+				retval = READ_TIMEOUT;
 			}
 			else
 			{
@@ -49,7 +49,7 @@ namespace PowerTool
 				// Signal the caller to reset the device state
 				// and possibly retry the transfer.
 				
-				retval = -2; // transfer error, full reset
+				retval = READ_CANCELIO; // transfer error, full reset
 				CancelTransfer(d._handle);
 			}
 			b2 = null;
@@ -68,12 +68,12 @@ namespace PowerTool
 			{
 				// Length is checked before the checksum, so a truncated packet reports -13 rather
 				// than -4.
-				retval = -13; // bad packet
+				retval = INVALID_PACKET_LENGTH; // bad packet
 				buf = null;
 			}
 			else if (!Protocol.VerifyChecksum(buf))
 			{
-				retval = -4; // bad checksum
+				retval = READ_CSERROR; // bad checksum
 				buf = null;
 			}
 			else
@@ -113,7 +113,7 @@ namespace PowerTool
 			{
 				Console.WriteLine("Run::ReadPacket - Unrecognized packet.");
 				// Unknown packet types return -6 with no buffer, and the state stays unchanged.
-				retval = -6; // parm error
+				retval = READ_UNRECOGNIZED; // parm error
 				buf = null;
 			}
 

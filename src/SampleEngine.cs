@@ -656,7 +656,7 @@ namespace PowerTool
 
             float fullScaleVal = 0;
             float currentScale = (setMainCoarseRange ? _mainResistorCoarse : _mainResistorFine);
-            fullScaleVal = (setMainCoarseRange ? 3103.4F : 35946F);
+            fullScaleVal = (setMainCoarseRange ? Parameters.COARSE_CURRENT_SCALING_FACTOR : Parameters.FINE_CURRENT_SCALING_FACTOR);
             // The shunt reference is 0.054 Ω on the hardware model and 0.050 Ω otherwise. The
             // ratio of this reference to the calibrated resistor corrects the per-unit resistor
             // offset.
@@ -675,7 +675,7 @@ namespace PowerTool
             else
                 currentScale = _usbResistorFine;
 
-            fullScaleVal = (setUSBCoarseRange ? 3103.4F : 35946F);
+            fullScaleVal = (setUSBCoarseRange ? Parameters.COARSE_CURRENT_SCALING_FACTOR : Parameters.FINE_CURRENT_SCALING_FACTOR);
             if (setUSBCoarseRange)
                 refCalElement = UsbRefCalCoarse;
             else
@@ -696,7 +696,7 @@ namespace PowerTool
                 usbCurrent = usbCurrent / 1000.0F;//Convert fine range measurement to uA or uA.
 
             currentScale = (setAuxCoarseRange ? _auxResistorCoarse : _auxResistorFine);
-            fullScaleVal = (setAuxCoarseRange ? 0.05049F : 1.289F );
+            fullScaleVal = (setAuxCoarseRange ? Parameters.COARSE_AUX_SCALING_FACTOR : Parameters.FINE_AUX_SCALING_FACTOR);
             zeroCalElement = (setAuxCoarseRange ? AuxZeroCalCoarse : AuxZeroCalFine);
             // Aux current uses fixed full-scale factors without the reference calibration, and
             // only the zero average is subtracted.

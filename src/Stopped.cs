@@ -132,10 +132,10 @@ namespace PowerTool
 				}
 				else
 				{
-                    status = -2;
+                    status = READ_CANCELIO;
                     // force our handle to cancel (doesn't seem to matter)
 					Win32.CancelIo(d._handle);
-					Win32.WinUsb_FlushPipe(d._handle, 129);
+					Win32.WinUsb_FlushPipe(d._handle, d._inPipe);
 				}
 			}
 			return status;
