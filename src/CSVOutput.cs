@@ -442,7 +442,7 @@ namespace PowerTool
 
                         // -32767 marks a blank current sample. Any blank marks the whole point
                         // missing once the loop ends.
-                        if (currentRaw == -32767)
+                        if (currentRaw == SampleEngine.PT4missingRawCurrent)
                         {
                             sampleError = true;
                             g_setting.dataFile.ptReader.BaseStream.Position = filePos = afterBlankPoint;
@@ -475,7 +475,7 @@ namespace PowerTool
                         var currentRaw = g_setting.dataFile.ptReader.ReadInt16();
                         filePos += 2;
 
-                        if (currentRaw == -32767)
+                        if (currentRaw == SampleEngine.PT4missingRawCurrent)
                         {
                             sampleError = true;
                             g_setting.dataFile.ptReader.BaseStream.Position = filePos = afterBlankPoint;
@@ -502,7 +502,7 @@ namespace PowerTool
                         var currentRaw = g_setting.dataFile.ptReader.ReadInt16();
                         filePos += 2;
 
-                        if (currentRaw == -32767)
+                        if (currentRaw == SampleEngine.PT4missingRawCurrent)
                         {
                             sampleError = true;
                             g_setting.dataFile.ptReader.BaseStream.Position = filePos = afterBlankPoint;
@@ -534,7 +534,7 @@ namespace PowerTool
                         var voltageRaw = g_setting.dataFile.ptReader.ReadUInt16();
                         filePos += 2;
                         // 65535 marks a blank voltage word.
-                        if (voltageRaw == 65535)
+                        if (voltageRaw == SampleEngine.missingRawVoltage)
                         {
                             sampleError = true;
                             g_setting.dataFile.ptReader.BaseStream.Position = filePos = afterBlankPoint;

@@ -430,7 +430,7 @@ namespace PowerTool
                     sampleMissing = false;
                     if( ( _setting.captureDataMask & _setting.chanMain ) != 0 ) {
                         rawInt = ptReader.ReadInt32();
-                        sampleMissing = sampleMissing || rawInt == 32769;
+                        sampleMissing = sampleMissing || rawInt == SampleEngine.missingRawCurrent;
                         if( !sampleMissing )  {
                             marker0 = ( rawInt & 1 ) != 0;
                             mainCurrent = rawInt / 1000.0f;
@@ -438,7 +438,7 @@ namespace PowerTool
                     }
                     if( ( _setting.captureDataMask & _setting.chanUSB ) != 0 ) {
                         rawInt = ptReader.ReadInt32();
-                        sampleMissing = sampleMissing || rawInt == 32769;
+                        sampleMissing = sampleMissing || rawInt == SampleEngine.missingRawCurrent;
                         if( !sampleMissing ) {
                             marker0 = ( rawInt & 1 ) != 0;
                             usbCurrent = rawInt / 1000.0f;
@@ -446,7 +446,7 @@ namespace PowerTool
                     }
                     if( ( _setting.captureDataMask & _setting.chanAux ) != 0 ) {
                         rawInt = ptReader.ReadInt32();
-                        sampleMissing = sampleMissing || rawInt == 32769;
+                        sampleMissing = sampleMissing || rawInt == SampleEngine.missingRawCurrent;
                         if( !sampleMissing )  {
                             marker0 = ( rawInt & 1 ) != 0;
                             auxCurrent = rawInt / 1000.0f;
@@ -459,7 +459,7 @@ namespace PowerTool
                     float ax = auxVoltage;
 
                     rawUShort = ptReader.ReadUInt16();
-                    sampleMissing = sampleMissing || rawUShort == 65535;
+                    sampleMissing = sampleMissing || rawUShort == SampleEngine.missingRawVoltage;
                     if( !sampleMissing ) {
                         marker0 = ( rawUShort & 1 ) != 0;
                         marker1 = ( rawUShort & 2 ) != 0;
@@ -533,7 +533,7 @@ namespace PowerTool
                     if ((_setting.captureDataMask & _setting.chanMain) != 0)
                     {
                         rawShort = ptReader.ReadInt16();
-                        sampleMissing = sampleMissing || rawShort == -32767;
+                        sampleMissing = sampleMissing || rawShort == SampleEngine.PT4missingRawCurrent;
                         if (!sampleMissing) {
                             marker0 = ( rawShort & 1 ) != 0;
                             mainCurrent = ( rawShort & ~1 ) / 1000.0f;
@@ -543,7 +543,7 @@ namespace PowerTool
                     if ((_setting.captureDataMask & _setting.chanUSB) != 0)
                     {
                         rawShort = ptReader.ReadInt16();
-                        sampleMissing = sampleMissing || rawShort == -32767;
+                        sampleMissing = sampleMissing || rawShort == SampleEngine.PT4missingRawCurrent;
                         if (!sampleMissing) {
                             marker0 = ( rawShort & 1 ) != 0;
                             usbCurrent = (rawShort & ~1) / 1000.0f;
@@ -553,7 +553,7 @@ namespace PowerTool
                     if ((_setting.captureDataMask & _setting.chanAux) != 0)
                     {
                         rawShort = ptReader.ReadInt16();
-                        sampleMissing = sampleMissing || rawShort == -32767;
+                        sampleMissing = sampleMissing || rawShort == SampleEngine.PT4missingRawCurrent;
                         if (!sampleMissing) {
                             marker0 = ( rawShort & 1 ) != 0;
                             auxCurrent = (rawShort & ~1) / 1000.0f;
@@ -567,7 +567,7 @@ namespace PowerTool
                     float ax = auxVoltage;
 
                     rawUShort = ptReader.ReadUInt16();
-                    sampleMissing = sampleMissing || rawUShort == 65535;
+                    sampleMissing = sampleMissing || rawUShort == SampleEngine.missingRawVoltage;
                     if (!sampleMissing) {
                         marker0 = ( rawUShort & 1 ) != 0;
                         marker1 = ( rawUShort & 2) != 0;
@@ -632,7 +632,7 @@ namespace PowerTool
 
             if( ( _settings.captureDataMask & _settings.chanMain ) != 0 ) {
                 rawInt = ptReader.ReadInt32();
-                sampleMissing = sampleMissing || rawInt == 32769;
+                sampleMissing = sampleMissing || rawInt == SampleEngine.missingRawCurrent;
                 if( !sampleMissing ) {
                     currentMarker = ( rawInt & 1 ) != 0;
                     mainCurrent = rawInt/1000.0f;
@@ -640,7 +640,7 @@ namespace PowerTool
             }
             if( ( _settings.captureDataMask & _settings.chanUSB ) != 0 ) {
                 rawInt = ptReader.ReadInt32();
-                sampleMissing = sampleMissing || rawInt == 32769;
+                sampleMissing = sampleMissing || rawInt == SampleEngine.missingRawCurrent;
                 if( !sampleMissing ) {
                     rawInt &= ~1;
                     usbCurrent = rawInt/1000.0f;
@@ -648,7 +648,7 @@ namespace PowerTool
             }
             if( ( _settings.captureDataMask & _settings.chanAux ) != 0 ) {
                 rawInt = ptReader.ReadInt32();
-                sampleMissing = sampleMissing || rawInt == 32769;
+                sampleMissing = sampleMissing || rawInt == SampleEngine.missingRawCurrent;
                 if( !sampleMissing ) {
                     currentMarker = ( rawInt & 1 ) != 0;
                     auxCurrent = rawInt/1000.0f;
@@ -656,7 +656,7 @@ namespace PowerTool
             }
             if( ( _settings.captureDataMask & ( _settings.chanMarker | _settings.fieldVoltMask ) ) != 0 ) {
                 rawUShort = ptReader.ReadUInt16();
-                sampleMissing = sampleMissing || rawUShort == 65535;
+                sampleMissing = sampleMissing || rawUShort == SampleEngine.missingRawVoltage;
                 if( !sampleMissing ) {
                     marker0 = ( rawUShort & 1 ) != 0;
                     marker1 = ( rawUShort & 2 ) != 0;
@@ -732,7 +732,7 @@ namespace PowerTool
             if ((_settings.captureDataMask & _settings.chanMain) != 0)
             {
                 rawShort = ptReader.ReadInt16();
-                sampleMissing = sampleMissing || rawShort == -32767;
+                sampleMissing = sampleMissing || rawShort == SampleEngine.PT4missingRawCurrent;
                 if (!sampleMissing)
                 {
                     currentMarker = ( rawShort & 1 ) != 0;
@@ -744,7 +744,7 @@ namespace PowerTool
             if ((_settings.captureDataMask & _settings.chanUSB) != 0)
             {
                 rawShort = ptReader.ReadInt16();
-                sampleMissing = sampleMissing || rawShort == -32767;
+                sampleMissing = sampleMissing || rawShort == SampleEngine.PT4missingRawCurrent;
                 if (!sampleMissing) {
                     currentMarker = ( rawShort & 1 ) != 0;
                     rawShort &= ~1;
@@ -755,7 +755,7 @@ namespace PowerTool
             if ((_settings.captureDataMask & _settings.chanAux) != 0)
             {
                 rawShort = ptReader.ReadInt16();
-                sampleMissing = sampleMissing || rawShort == -32767;
+                sampleMissing = sampleMissing || rawShort == SampleEngine.PT4missingRawCurrent;
                 if (!sampleMissing) {
                     currentMarker = ( rawShort & 1 ) != 0;
                     rawShort &= ~1;
@@ -766,7 +766,7 @@ namespace PowerTool
             if ((_settings.captureDataMask & (_settings.chanMarker | _settings.fieldVoltMask)) != 0)
             {
                 rawUShort = ptReader.ReadUInt16();
-                sampleMissing = sampleMissing || rawUShort == 65535;
+                sampleMissing = sampleMissing || rawUShort == SampleEngine.missingRawVoltage;
                 if (!sampleMissing)
                 {
                     marker0 = ( rawUShort & 1 ) != 0;
@@ -875,19 +875,19 @@ namespace PowerTool
                         {
                             _firstread = true;
                         }
-                        sampleMissing = sampleMissing || rawLong == 32769;
+                        sampleMissing = sampleMissing || rawLong == SampleEngine.missingRawCurrent;
                         if( !sampleMissing ) {
                             marker0 = ( rawLong & 1 ) != 0;
                             mainMin = rawLong / 1000.0f;
                         }
                         rawLong = cd5Reader.ReadInt32();
-                        sampleMissing = sampleMissing || rawLong == 32769;
+                        sampleMissing = sampleMissing || rawLong == SampleEngine.missingRawCurrent;
                         if( !sampleMissing ) {
                             marker0 = ( rawLong & 1 ) != 0;
                             mainAvg = rawLong / 1000.0f;
                         }
                         rawLong = cd5Reader.ReadInt32();
-                        sampleMissing = sampleMissing || rawLong == 32769;
+                        sampleMissing = sampleMissing || rawLong == SampleEngine.missingRawCurrent;
                         if( !sampleMissing ) {
                             marker0 = ( rawLong & 1 ) != 0;
                             mainMax = rawLong / 1000.0f;
@@ -896,19 +896,19 @@ namespace PowerTool
                     float usbMin = float.PositiveInfinity, usbAvg = float.PositiveInfinity, usbMax = float.PositiveInfinity;
                     if( ( _settings.captureDataMask & _settings.chanUSB ) != 0 ) {
                         rawLong = cd5Reader.ReadInt32();
-                        sampleMissing = sampleMissing || rawLong == 32769;
+                        sampleMissing = sampleMissing || rawLong == SampleEngine.missingRawCurrent;
                         if( !sampleMissing ) {
                             marker0 = ( rawLong & 1 ) != 0;
                             usbMin = rawLong / 1000.0f;
                         }
                         rawLong = cd5Reader.ReadInt32();
-                        sampleMissing = sampleMissing || rawLong == 32769;
+                        sampleMissing = sampleMissing || rawLong == SampleEngine.missingRawCurrent;
                         if( !sampleMissing ) {
                             marker0 = ( rawLong & 1 ) != 0;
                             usbAvg = rawLong / 1000.0f;
                         }
                         rawLong = cd5Reader.ReadInt32();
-                        sampleMissing = sampleMissing || rawLong == 32769;
+                        sampleMissing = sampleMissing || rawLong == SampleEngine.missingRawCurrent;
                         if( !sampleMissing ) {
                             marker0 = ( rawLong & 1 ) != 0;
                             usbMax = rawLong / 1000.0f;
@@ -917,19 +917,19 @@ namespace PowerTool
                     float auxMin = float.PositiveInfinity, auxAvg = float.PositiveInfinity, auxMax = float.PositiveInfinity;
                     if( ( _settings.captureDataMask & _settings.chanAux ) != 0 ) {
                         rawLong = cd5Reader.ReadInt32();
-                        sampleMissing = sampleMissing || rawLong == 32769;
+                        sampleMissing = sampleMissing || rawLong == SampleEngine.missingRawCurrent;
                         if( !sampleMissing ) {
                             marker0 = ( rawLong & 1 ) != 0;
                             auxMin = rawLong / 1000.0f;
                         }
                         rawLong = cd5Reader.ReadInt32();
-                        sampleMissing = sampleMissing || rawLong == 32769;
+                        sampleMissing = sampleMissing || rawLong == SampleEngine.missingRawCurrent;
                         if( !sampleMissing ) {
                             marker0 = ( rawLong & 1 ) != 0;
                             auxAvg = rawLong / 1000.0f;
                         }
                         rawLong = cd5Reader.ReadInt32();
-                        sampleMissing = sampleMissing || rawLong == 32769;
+                        sampleMissing = sampleMissing || rawLong == SampleEngine.missingRawCurrent;
                         if( !sampleMissing ) {
                             marker0 = ( rawLong & 1 ) != 0;
                             auxMax = rawLong / 1000.0f;
@@ -941,13 +941,13 @@ namespace PowerTool
                     float rawVoltMin = float.PositiveInfinity, rawVoltAvg = float.PositiveInfinity, rawVoltMax = float.PositiveInfinity;
                     bool markerMin1 = false, markerMax1 = false;
                     rawUInt = cd5Reader.ReadUInt16();
-                    sampleMissing = sampleMissing || rawUInt == 65535;
+                    sampleMissing = sampleMissing || rawUInt == SampleEngine.missingRawVoltage;
                     if( !sampleMissing ) {
                         rawUInt &= 0xFFFC;
                         rawVoltMin = rawUInt * 125.0f / 1.0e6f;
                     }
                     rawUInt = cd5Reader.ReadUInt16();
-                    sampleMissing = sampleMissing || rawUInt == 65535;
+                    sampleMissing = sampleMissing || rawUInt == SampleEngine.missingRawVoltage;
                     if( !sampleMissing ) {
                         markerMin1 = ( rawUInt & 1 ) != 0;
                         markerMax1 = ( rawUInt & 2 ) != 0;
@@ -955,7 +955,7 @@ namespace PowerTool
                         rawVoltAvg = rawUInt * 125.0f / 1.0e6f;
                     }
                     rawUInt = cd5Reader.ReadUInt16();
-                    sampleMissing = sampleMissing || rawUInt == 65535;
+                    sampleMissing = sampleMissing || rawUInt == SampleEngine.missingRawVoltage;
                     if( !sampleMissing ) {
                         rawUInt &= 0xFFFC;
                         rawVoltMax = rawUInt * 125.0f / 1.0e6f;
@@ -1037,7 +1037,7 @@ namespace PowerTool
                             if ((_settings.captureDataMask & _settings.chanMain) != 0)
                             {
                                 rawInt = ptReader.ReadInt32();
-                                sampleMissing = sampleMissing || rawInt == 32769;
+                                sampleMissing = sampleMissing || rawInt == SampleEngine.missingRawCurrent;
                                 if (!sampleMissing)
                                 {
                                     marker0 = ( rawInt & 1 ) != 0;
@@ -1051,7 +1051,7 @@ namespace PowerTool
                             if ((_settings.captureDataMask & _settings.chanUSB) != 0)
                             {
                                 rawInt = ptReader.ReadInt32();
-                                sampleMissing = sampleMissing || rawInt == 32769;
+                                sampleMissing = sampleMissing || rawInt == SampleEngine.missingRawCurrent;
                                 if (!sampleMissing)
                                 {
                                     marker0 = (rawInt & 1) != 0;
@@ -1065,7 +1065,7 @@ namespace PowerTool
                             if ((_settings.captureDataMask & _settings.chanAux) != 0)
                             {
                                 rawInt = ptReader.ReadInt32();
-                                sampleMissing = sampleMissing || rawInt == 32769;
+                                sampleMissing = sampleMissing || rawInt == SampleEngine.missingRawCurrent;
                                 if (!sampleMissing)
                                 {
                                     marker0 = (rawInt & 1) != 0;
@@ -1079,7 +1079,7 @@ namespace PowerTool
                             if ((_settings.captureDataMask & (_settings.chanMarker | _settings.fieldVoltMask)) != 0)
                             {
                                 rawUInt = ptReader.ReadUInt16();
-                                sampleMissing = sampleMissing || rawUInt == 65535;
+                                sampleMissing = sampleMissing || rawUInt == SampleEngine.missingRawVoltage;
                                 if (!sampleMissing)
                                 {
                                     marker0Min = marker0Min || (rawUInt & 1) != 0;
@@ -1205,7 +1205,7 @@ namespace PowerTool
                         {
                             _firstread = true;
                         }
-                        sampleMissing = sampleMissing || rawShort == -32767;
+                        sampleMissing = sampleMissing || rawShort == SampleEngine.PT4missingRawCurrent;
                         if (!sampleMissing)
                         {
                             marker0 = (rawShort & 1) != 0;
@@ -1214,7 +1214,7 @@ namespace PowerTool
                             if (marker0) mainMin *= 250;
                         }
                         rawShort = cd5Reader.ReadInt16();
-                        sampleMissing = sampleMissing || rawShort == -32767;
+                        sampleMissing = sampleMissing || rawShort == SampleEngine.PT4missingRawCurrent;
                         if (!sampleMissing)
                         {
                             marker0 = (rawShort & 1) != 0;
@@ -1223,7 +1223,7 @@ namespace PowerTool
                             if (marker0) mainAvg *= 250;
                         }
                         rawShort = cd5Reader.ReadInt16();
-                        sampleMissing = sampleMissing || rawShort == -32767;
+                        sampleMissing = sampleMissing || rawShort == SampleEngine.PT4missingRawCurrent;
                         if (!sampleMissing)
                         {
                             marker0 = (rawShort & 1) != 0;
@@ -1236,7 +1236,7 @@ namespace PowerTool
                     if ((_settings.captureDataMask & _settings.chanUSB) != 0)
                     {
                         rawShort = cd5Reader.ReadInt16();
-                        sampleMissing = sampleMissing || rawShort == -32767;
+                        sampleMissing = sampleMissing || rawShort == SampleEngine.PT4missingRawCurrent;
                         if (!sampleMissing)
                         {
                             marker0 = (rawShort & 1) != 0;
@@ -1245,7 +1245,7 @@ namespace PowerTool
                             if (marker0) usbMin *= 250;
                         }
                         rawShort = cd5Reader.ReadInt16();
-                        sampleMissing = sampleMissing || rawShort == -32767;
+                        sampleMissing = sampleMissing || rawShort == SampleEngine.PT4missingRawCurrent;
                         if (!sampleMissing)
                         {
                             marker0 = (rawShort & 1) != 0;
@@ -1254,7 +1254,7 @@ namespace PowerTool
                             if (marker0) usbAvg *= 250;
                         }
                         rawShort = cd5Reader.ReadInt16();
-                        sampleMissing = sampleMissing || rawShort == -32767;
+                        sampleMissing = sampleMissing || rawShort == SampleEngine.PT4missingRawCurrent;
                         if (!sampleMissing)
                         {
                             marker0 = (rawShort & 1) != 0;
@@ -1267,7 +1267,7 @@ namespace PowerTool
                     if ((_settings.captureDataMask & _settings.chanAux) != 0)
                     {
                         rawShort = cd5Reader.ReadInt16();
-                        sampleMissing = sampleMissing || rawShort == -32767;
+                        sampleMissing = sampleMissing || rawShort == SampleEngine.PT4missingRawCurrent;
                         if (!sampleMissing)
                         {
                             marker0 = (rawShort & 1) != 0;
@@ -1276,7 +1276,7 @@ namespace PowerTool
                             if (marker0) auxMin *= 250;
                         }
                         rawShort = cd5Reader.ReadInt16();
-                        sampleMissing = sampleMissing || rawShort == -32767;
+                        sampleMissing = sampleMissing || rawShort == SampleEngine.PT4missingRawCurrent;
                         if (!sampleMissing)
                         {
                             marker0 = (rawShort & 1) != 0;
@@ -1285,7 +1285,7 @@ namespace PowerTool
                             if (marker0) auxAvg *= 250;
                         }
                         rawShort = cd5Reader.ReadInt16();
-                        sampleMissing = sampleMissing || rawShort == -32767;
+                        sampleMissing = sampleMissing || rawShort == SampleEngine.PT4missingRawCurrent;
                         if (!sampleMissing)
                         {
                             marker0 = (rawShort & 1) != 0;
@@ -1300,14 +1300,14 @@ namespace PowerTool
                     float rawVoltMin = float.PositiveInfinity, rawVoltAvg = float.PositiveInfinity, rawVoltMax = float.PositiveInfinity;
                     bool markerMin1 = false, markerMax1 = false;
                     rawUInt = cd5Reader.ReadUInt16();
-                    sampleMissing = sampleMissing || rawUInt == 65535;
+                    sampleMissing = sampleMissing || rawUInt == SampleEngine.missingRawVoltage;
                     if (!sampleMissing)
                     {
                         rawUInt &= 0xFFFC;
                         rawVoltMin = rawUInt * 125.0f / 1.0e6f;
                     }
                     rawUInt = cd5Reader.ReadUInt16();
-                    sampleMissing = sampleMissing || rawUInt == 65535;
+                    sampleMissing = sampleMissing || rawUInt == SampleEngine.missingRawVoltage;
                     if (!sampleMissing)
                     {
                         markerMin1 = ( rawUInt & 1 ) != 0;
@@ -1316,7 +1316,7 @@ namespace PowerTool
                         rawVoltAvg = rawUInt * 125.0f / 1.0e6f;
                     }
                     rawUInt = cd5Reader.ReadUInt16();
-                    sampleMissing = sampleMissing || rawUInt == 65535;
+                    sampleMissing = sampleMissing || rawUInt == SampleEngine.missingRawVoltage;
                     if (!sampleMissing)
                     {
                         rawUInt &= 0xFFFC;
@@ -1405,7 +1405,7 @@ namespace PowerTool
                             if ((_settings.captureDataMask & _settings.chanMain) != 0)
                             {
                                 rawShort = ptReader.ReadInt16();
-                                sampleMissing = sampleMissing || rawShort == -32767;
+                                sampleMissing = sampleMissing || rawShort == SampleEngine.PT4missingRawCurrent;
                                 if (!sampleMissing)
                                 {
                                     marker0 = (rawShort & 1) != 0;
@@ -1420,7 +1420,7 @@ namespace PowerTool
                             if ((_settings.captureDataMask & _settings.chanUSB) != 0)
                             {
                                 rawShort = ptReader.ReadInt16();
-                                sampleMissing = sampleMissing || rawShort == -32767;
+                                sampleMissing = sampleMissing || rawShort == SampleEngine.PT4missingRawCurrent;
                                 if (!sampleMissing)
                                 {
                                     marker0 = (rawShort & 1) != 0;
@@ -1435,7 +1435,7 @@ namespace PowerTool
                             if ((_settings.captureDataMask & _settings.chanAux) != 0)
                             {
                                 rawShort = ptReader.ReadInt16();
-                                sampleMissing = sampleMissing || rawShort == -32767;
+                                sampleMissing = sampleMissing || rawShort == SampleEngine.PT4missingRawCurrent;
                                 if (!sampleMissing)
                                 {
                                     marker0 = (rawShort & 1) != 0;
@@ -1450,7 +1450,7 @@ namespace PowerTool
                             if ((_settings.captureDataMask & (_settings.chanMarker | _settings.fieldVoltMask)) != 0)
                             {
                                 rawUInt = ptReader.ReadUInt16();
-                                sampleMissing = sampleMissing || rawUInt == 65535;
+                                sampleMissing = sampleMissing || rawUInt == SampleEngine.missingRawVoltage;
                                 if (!sampleMissing)
                                 {
                                     marker0Min = marker0Min || ( rawUInt & 1 ) != 0;
@@ -1623,9 +1623,9 @@ namespace PowerTool
             {
                 if (obs.isMissing)
                 {
-                    cd5Writer.Write(32769);
-                    cd5Writer.Write(32769);
-                    cd5Writer.Write(32769);
+                    cd5Writer.Write(SampleEngine.missingRawCurrent);
+                    cd5Writer.Write(SampleEngine.missingRawCurrent);
+                    cd5Writer.Write(SampleEngine.missingRawCurrent);
                 }
                 else
                 {
@@ -1638,9 +1638,9 @@ namespace PowerTool
             {
                 if (obs.isMissing)
                 {
-                    cd5Writer.Write(32769);
-                    cd5Writer.Write(32769);
-                    cd5Writer.Write(32769);
+                    cd5Writer.Write(SampleEngine.missingRawCurrent);
+                    cd5Writer.Write(SampleEngine.missingRawCurrent);
+                    cd5Writer.Write(SampleEngine.missingRawCurrent);
                 }
                 else
                 {
@@ -1653,9 +1653,9 @@ namespace PowerTool
             {
                 if (obs.isMissing)
                 {
-                    cd5Writer.Write(32769);
-                    cd5Writer.Write(32769);
-                    cd5Writer.Write(32769);
+                    cd5Writer.Write(SampleEngine.missingRawCurrent);
+                    cd5Writer.Write(SampleEngine.missingRawCurrent);
+                    cd5Writer.Write(SampleEngine.missingRawCurrent);
                 }
                 else
                 {
@@ -1666,9 +1666,9 @@ namespace PowerTool
             }
             if (obs.isMissing)
             {
-                cd5Writer.Write((ushort)65535);
-                cd5Writer.Write((ushort)65535);
-                cd5Writer.Write((ushort)65535);
+                cd5Writer.Write(SampleEngine.missingRawVoltage);
+                cd5Writer.Write(SampleEngine.missingRawVoltage);
+                cd5Writer.Write(SampleEngine.missingRawVoltage);
             }
             else
             {
@@ -1944,7 +1944,7 @@ namespace PowerTool
             val = (int)(current * 1000);
             if (current == float.PositiveInfinity)
             {
-                val = 32769;
+                val = SampleEngine.missingRawCurrent;
             }
             return val;
         }
@@ -1975,10 +1975,10 @@ namespace PowerTool
                     pt5Writer.BaseStream.Seek(0, SeekOrigin.End);
                     for (uint i = 0; i < total; ++i)
                     {
-                        if ((_setting.captureDataMask & _setting.chanMain) != 0) pt5Writer.Write(32769);
-                        if ((_setting.captureDataMask & _setting.chanUSB) != 0) pt5Writer.Write(32769);
-                        if ((_setting.captureDataMask & _setting.chanAux) != 0) pt5Writer.Write(32769);
-                        pt5Writer.Write((ushort)65535);
+                        if ((_setting.captureDataMask & _setting.chanMain) != 0) pt5Writer.Write(SampleEngine.missingRawCurrent);
+                        if ((_setting.captureDataMask & _setting.chanUSB) != 0) pt5Writer.Write(SampleEngine.missingRawCurrent);
+                        if ((_setting.captureDataMask & _setting.chanAux) != 0) pt5Writer.Write(SampleEngine.missingRawCurrent);
+                        pt5Writer.Write(SampleEngine.missingRawVoltage);
                     }
                     pt5Writer.BaseStream.Position = prPos;
                 }
@@ -1986,7 +1986,7 @@ namespace PowerTool
         }
         ushort cd4RawFromVolt(float voltage, bool orMarker0, bool orMarker1)
         {
-            ushort val = 65535;
+            ushort val = SampleEngine.missingRawVoltage;
             if (voltage != float.PositiveInfinity)
             {
                 val = (ushort)(1.0e6 * Math.Max(0, voltage) / 125.0);
@@ -2050,28 +2050,28 @@ namespace PowerTool
                                                 _firstwrite = true;
                                             }
                                         } else {
-                                            pt5Writer.Write( 32769 );
+                                            pt5Writer.Write( SampleEngine.missingRawCurrent );
                                         }
                                     }
                                     if( ( _setting.captureDataMask & _setting.chanUSB ) != 0 ) {
                                         if( !missing ) {
                                             pt5Writer.Write( CalFromCurrent( item.avgUsbCurrent ) );
                                         } else {
-                                            pt5Writer.Write( 32769 );
+                                            pt5Writer.Write( SampleEngine.missingRawCurrent );
                                         }
                                     }
                                     if( ( _setting.captureDataMask & _setting.chanAux ) != 0 ) {
                                         if( !missing ) {
                                             pt5Writer.Write( CalFromCurrent( item.avgAuxCurrent ) );
                                         } else {
-                                            pt5Writer.Write( 32769 );
+                                            pt5Writer.Write( SampleEngine.missingRawCurrent );
                                         }
                                     }
                                     if( _setting.usbPassthroughMode == UsbPassthroughMode.Sync && count > 1 )
                                         item.andMarker1 = item.orMarker1 = ( i >= ( count - 1 ) ); // just the highest sample
                                     float value = ( _device._statusPacket.leds & 0x8 ) != 0 ? item.avgAuxVoltage : item.avgMainVoltage;
                                     if( missing ) {
-                                        pt5Writer.Write( ( ushort )65535 );
+                                        pt5Writer.Write( SampleEngine.missingRawVoltage );
                                     } else {
                                         ushort intVal = (ushort) (1.0e6 * Math.Max( 0, value ) / 62.5 / 8);
                                         switch( _voltageSelector ) {
@@ -2345,7 +2345,7 @@ namespace PowerTool
                 {
                     _firstread = true;
                 }
-                sample.missing = sample.missing || tmp == 32769;
+                sample.missing = sample.missing || tmp == SampleEngine.missingRawCurrent;
                 if (!sample.missing)
                 {
                     bool marker0 = ( tmp & 1 ) != 0;
@@ -2356,7 +2356,7 @@ namespace PowerTool
             if (sample.usbPresent)
             {
                 int tmp = ptReader.ReadInt32();
-                sample.missing = sample.missing || tmp == 32769;
+                sample.missing = sample.missing || tmp == SampleEngine.missingRawCurrent;
                 if (!sample.missing)
                 {
                     bool marker0 = ( tmp & 1 ) != 0;
@@ -2367,7 +2367,7 @@ namespace PowerTool
             if (sample.auxPresent)
             {
                 int tmp = ptReader.ReadInt32();
-                sample.missing = sample.missing || tmp == 32769;
+                sample.missing = sample.missing || tmp == SampleEngine.missingRawCurrent;
                 if (!sample.missing)
                 {
                     bool marker0 = ( tmp & 1 ) != 0;
@@ -2377,7 +2377,7 @@ namespace PowerTool
             }
             UInt16 tmpUShort = ptReader.ReadUInt16();
             pt4sample.Voltage = tmpUShort;
-            sample.missing = sample.missing || tmpUShort == 65535;
+            sample.missing = sample.missing || tmpUShort == SampleEngine.missingRawVoltage;
             if (!sample.missing)
             {
                 Channel voltsel = (sp.leds & 0x8) != 0 ? Channel.Aux : Channel.Main;
@@ -2436,7 +2436,7 @@ namespace PowerTool
                 {
                     _firstread = true;
                 }
-                sample.missing = sample.missing || tmp == -32767;
+                sample.missing = sample.missing || tmp == SampleEngine.PT4missingRawCurrent;
                 if (!sample.missing)
                 {
                     bool marker0 = ( tmp & 1 ) != 0;
@@ -2451,7 +2451,7 @@ namespace PowerTool
             if (sample.usbPresent)
             {
                 Int16 tmp = ptReader.ReadInt16();
-                sample.missing = sample.missing || tmp == -32767;
+                sample.missing = sample.missing || tmp == SampleEngine.PT4missingRawCurrent;
                 if (!sample.missing)
                 {
                     bool marker2 = ( tmp & 1 ) != 0;
@@ -2466,7 +2466,7 @@ namespace PowerTool
             if (sample.auxPresent)
             {
                 Int16 tmp = ptReader.ReadInt16();
-                sample.missing = sample.missing || tmp == -32767;
+                sample.missing = sample.missing || tmp == SampleEngine.PT4missingRawCurrent;
                 if (!sample.missing)
                 {
                     bool marker0 = ( tmp & 1 ) != 0;
@@ -2480,7 +2480,7 @@ namespace PowerTool
             }
             UInt16 tmpUShort = ptReader.ReadUInt16();
             pt4sample.Voltage = tmpUShort;
-            sample.missing = sample.missing || tmpUShort == 65535;
+            sample.missing = sample.missing || tmpUShort == SampleEngine.missingRawVoltage;
             if (!sample.missing)
             {
                 Channel voltsel = (sp.leds & 0x8) != 0 ? Channel.Aux : Channel.Main;

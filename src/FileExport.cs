@@ -377,7 +377,7 @@ namespace PowerTool
                         filePos = filePos + 4;
                         // A current of 0x8001 marks a missing sample. The reader jumps to nextPos
                         // and the whole block is later replaced by missing values.
-                        if (mainCurr == 0x8001)
+                        if (mainCurr == SampleEngine.missingRawCurrent)
                         {
                             missingSample = true;
                             filePos = nextPos;
@@ -405,7 +405,7 @@ namespace PowerTool
                     {
                         int usbCurr = g_setting.dataFile.ptReader.ReadInt32();
                         filePos = filePos + 4;
-                        if (usbCurr == 0x8001)
+                        if (usbCurr == SampleEngine.missingRawCurrent)
                         {
                             missingSample = true;
                             filePos = nextPos;
@@ -433,7 +433,7 @@ namespace PowerTool
                     {
                         int auxCurr = g_setting.dataFile.ptReader.ReadInt32();
                         filePos = filePos + 4;
-                        if (auxCurr == 0x8001)
+                        if (auxCurr == SampleEngine.missingRawCurrent)
                         {
                             missingSample = true;
                             filePos = nextPos;
@@ -470,7 +470,7 @@ namespace PowerTool
                         filePos = filePos + 2;
                         // 0xFFFF marks a missing voltage word. The low two bits are marker flags
                         // and are cleared before the voltage is scaled.
-                        if (calVoltage == 0xFFFF)
+                        if (calVoltage == SampleEngine.missingRawVoltage)
                         {
                             missingSample = true;
                             filePos = nextPos;
@@ -652,7 +652,7 @@ namespace PowerTool
                         short mainCurr = g_setting.dataFile.ptReader.ReadInt16();
                         filePos = filePos + 2;
                         // -32767 is the missing-sample sentinel for 16-bit currents.
-                        if (mainCurr == -32767)
+                        if (mainCurr == SampleEngine.PT4missingRawCurrent)
                         {
                             missingSample = true;
                             filePos = nextPos;
@@ -682,7 +682,7 @@ namespace PowerTool
                     {
                         short usbCurr = g_setting.dataFile.ptReader.ReadInt16();
                         filePos = filePos + 2;
-                        if (usbCurr == -32767)
+                        if (usbCurr == SampleEngine.PT4missingRawCurrent)
                         {
                             missingSample = true;
                             filePos = nextPos;
@@ -712,7 +712,7 @@ namespace PowerTool
                     {
                         short auxCurr = g_setting.dataFile.ptReader.ReadInt16();
                         filePos = filePos + 2;
-                        if (auxCurr == -32767)
+                        if (auxCurr == SampleEngine.PT4missingRawCurrent)
                         {
                             missingSample = true;
                             filePos = nextPos;
@@ -746,7 +746,7 @@ namespace PowerTool
                     {
                         ushort calVoltage = g_setting.dataFile.ptReader.ReadUInt16();
                         filePos = filePos + 2;
-                        if (calVoltage == 0xFFFF)
+                        if (calVoltage == SampleEngine.missingRawVoltage)
                         {
                             missingSample = true;
                             filePos = nextPos;
