@@ -758,7 +758,7 @@ namespace PowerTool
                 if (this.checkFirmwareRevision)
                 {
                     _state.SetPowerUpTime(this, value);
-                    _statusPacket.powerupTime = pmapi.PM_SendUSBPacket(this, pmapi.Operation.setPowerupTime, 0, 1, true)[0];
+                    _statusPacket.powerupTime = pmapi.PM_SendUSBPacket(this, pmapi.Operation.setPowerUpTime, 0, 1, true)[0];
                     retval = (value == _statusPacket.powerupTime);
                 }
                 else

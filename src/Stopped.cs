@@ -180,7 +180,7 @@ namespace PowerTool
 		}
         public override bool SetHvVout(Device d, int Vout)
         {
-            return (pmapi.SendSetPacket(d, pmapi.Operation.setHvVoutPacket, Vout, 3) != 0);
+            return (pmapi.SendSetPacket(d, pmapi.Operation.setHVMainVoltage, Vout, 3) != 0);
         }
 
         /// <summary>
@@ -220,7 +220,7 @@ namespace PowerTool
 
         public override bool SetHVRunTimeCurrentLimit(Device d, UInt16 val)
         {
-            return (pmapi.SendSetPacket(d, pmapi.Operation.setHVRunTimeCurrentLimit, val, 2) != 0);
+            return (pmapi.SendSetPacket(d, pmapi.Operation.SetHVRunCurrentLimit, val, 2) != 0);
         }
         public override bool SetPowerUpCurrentLimitLow(Device d, byte val)
 		{
@@ -229,7 +229,7 @@ namespace PowerTool
 
         public override bool setHVPowerUpCurrentLimit(Device d, UInt16 val)
         {
-            return (pmapi.SendSetPacket(d, pmapi.Operation.setHVPowerUpCurrentLimit, val, 2) != 0);
+            return (pmapi.SendSetPacket(d, pmapi.Operation.SetHVPowerUpCurrentLimit, val, 2) != 0);
         }
 
         public override bool SetRunTimeCurrentLimitHigh(Device d, byte val)
@@ -357,19 +357,19 @@ namespace PowerTool
 		//
 		public override bool SetMainFineZeroOffset(Device d, Int16 val)
 		{
-			return (pmapi.SendSetPacket(d, pmapi.Operation.setMainFineZeroOffset, val, 2) != 0);
+			return (pmapi.SendSetPacket(d, pmapi.Operation.SetMainFineZeroOffset, val, 2) != 0);
 		}
 		public override bool SetMainCoarseZeroOffset(Device d, Int16 val)
 		{
-			return (pmapi.SendSetPacket(d, pmapi.Operation.setMainCoarseZeroOffset, val, 2) != 0);
+			return (pmapi.SendSetPacket(d, pmapi.Operation.SetMainCoarseZeroOffset, val, 2) != 0);
 		}
         public override bool SetUSBFineZeroOffset(Device d, Int16 val)
 		{
-            return (pmapi.SendSetPacket(d, pmapi.Operation.setUSBFineZeroOffset, val, 2) != 0);
+            return (pmapi.SendSetPacket(d, pmapi.Operation.SetUSBFineZeroOffset, val, 2) != 0);
 		}
 		public override bool SetUSBCoarseZeroOffset(Device d, Int16 val)
 		{
-            return (pmapi.SendSetPacket(d, pmapi.Operation.setUSBCoarseZeroOffset, val, 2) != 0);
+            return (pmapi.SendSetPacket(d, pmapi.Operation.SetUSBCoarseZeroOffset, val, 2) != 0);
 		}
 
 		/// <summary>
@@ -485,7 +485,7 @@ namespace PowerTool
             _statuspacket.firmwareVersion = pmapi.PM_SendUSBPacket(d, pmapi.Operation.FirmwareVersion, 0, 1, true)[0];
             _statuspacket.hardwareRevision = pmapi.PM_SendUSBPacket(d, pmapi.Operation.HardwareRevision, 0, 1, true)[0];
 
-            _statuspacket.powerupTime = pmapi.PM_SendUSBPacket(d, pmapi.Operation.setPowerupTime, 0, 1, true)[0];
+            _statuspacket.powerupTime = pmapi.PM_SendUSBPacket(d, pmapi.Operation.setPowerUpTime, 0, 1, true)[0];
             _statuspacket.protocolVersion = pmapi.PM_SendUSBPacket(d, pmapi.Operation.ProtocolVersion, 0, 1, true)[0];
             _statuspacket.hardwareModel = pmapi.PM_SendUSBPacket(d, pmapi.Operation.HardwareModel, 0, 1, true)[0];
 

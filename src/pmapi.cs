@@ -61,9 +61,7 @@ namespace PowerTool
         }
 
         /// <summary>
-        /// Settings and requests of a set packet, one register each. Where two names mean the same
-        /// register they share its value: the setters write under one and read back under the
-        /// other.
+        /// Settings and requests of a set packet, one register each.
         /// </summary>
         public enum Operation : byte
         {
@@ -122,16 +120,7 @@ namespace PowerTool
             ProtocolVersion,
             HardwareModel,
             dacCalLow,
-            dacCalHigh,
-
-            setHvVoutPacket = setHVMainVoltage,
-            setPowerupTime = setPowerUpTime,
-            setHVRunTimeCurrentLimit = SetHVRunCurrentLimit,
-            setHVPowerUpCurrentLimit = SetHVPowerUpCurrentLimit,
-            setMainFineZeroOffset = SetMainFineZeroOffset,
-            setMainCoarseZeroOffset = SetMainCoarseZeroOffset,
-            setUSBFineZeroOffset = SetUSBFineZeroOffset,
-            setUSBCoarseZeroOffset = SetUSBCoarseZeroOffset
+            dacCalHigh
         }
 
         /// <summary>
