@@ -269,8 +269,8 @@ namespace PowerTool
             {
                  if (_device.checkFirmwareRevision)
                  {
-                     int vout100mv = Convert.ToInt32(_setting.vout * Parameters.FLOAT_TO_INT_SCALING_FACTOR);
-                     _device.SetHvVout(vout100mv);
+                     int vout = Convert.ToInt32(_setting.vout * Parameters.FLOAT_TO_INT_SCALING_FACTOR);
+                     _device.SetHvVout(vout);
                  }
                  else
                  {

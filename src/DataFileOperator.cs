@@ -620,7 +620,7 @@ namespace PowerTool
         {
             newDataFilePoint point = null;
             float mainCurrent = 0, usbCurrent = 0, auxCurrent = 0;
-            float mainVoltage = 0, usbVoltage = 0, auxVoltage = 0;
+            float mainPower = 0, usbPower = 0, auxPower = 0;
             float mainVoltageSetting = 0, usbVoltageSetting = 0, auxVoltageSetting = 0;
             float rawVoltage = 0;
 
@@ -703,14 +703,14 @@ namespace PowerTool
                         auxVoltageSetting = rawVoltage;
                         break;
                 }
-                mainVoltage = mainCurrent * mainVoltageSetting;
-                usbVoltage = usbCurrent * usbVoltageSetting;
-                auxVoltage = auxCurrent * auxVoltageSetting;
-                point = new newDataFilePoint(new float[] { mainVoltage, mainVoltage, mainVoltage, mainCurrent, mainCurrent, mainCurrent,
+                mainPower = mainCurrent * mainVoltageSetting;
+                usbPower = usbCurrent * usbVoltageSetting;
+                auxPower = auxCurrent * auxVoltageSetting;
+                point = new newDataFilePoint(new float[] { mainPower, mainPower, mainPower, mainCurrent, mainCurrent, mainCurrent,
                                                            mainVoltageSetting, mainVoltageSetting, mainVoltageSetting,
-                                                           usbVoltage, usbVoltage, usbVoltage, usbCurrent, usbCurrent, usbCurrent,
-                                                           usbVoltageSetting, usbVoltageSetting, usbVoltageSetting, auxVoltage,
-                                                           auxVoltage, auxVoltage, auxCurrent, auxCurrent, auxCurrent, auxVoltageSetting,
+                                                           usbPower, usbPower, usbPower, usbCurrent, usbCurrent, usbCurrent,
+                                                           usbVoltageSetting, usbVoltageSetting, usbVoltageSetting, auxPower,
+                                                           auxPower, auxPower, auxCurrent, auxCurrent, auxCurrent, auxVoltageSetting,
                                                            auxVoltageSetting, auxVoltageSetting, marker0 ? 1 : 0, marker1 ? 1 : 0 }, _settings.captureDataMask, true);
             } else {
                 point = new newDataFilePoint(missingDataArray, _settings.captureDataMask, true);
@@ -721,7 +721,7 @@ namespace PowerTool
         {
             newDataFilePoint point = null;
             float mainCurrent = 0, usbCurrent = 0, auxCurrent = 0;
-            float mainVoltage = 0, usbVoltage = 0, auxVoltage = 0;
+            float mainPower = 0, usbPower = 0, auxPower = 0;
             float mainVoltageSetting = 0, usbVoltageSetting = 0, auxVoltageSetting = 0;
             float rawVoltage = 0;
             bool marker0 = false, marker1 = false, currentMarker = false;
@@ -816,14 +816,14 @@ namespace PowerTool
                         auxVoltageSetting = rawVoltage;
                         break;
                 }
-                mainVoltage = mainCurrent * mainVoltageSetting;
-                usbVoltage = usbCurrent * usbVoltageSetting;
-                auxVoltage = auxCurrent * auxVoltageSetting;
-                point = new newDataFilePoint(new float[] { mainVoltage, mainVoltage, mainVoltage, mainCurrent, mainCurrent, mainCurrent,
+                mainPower = mainCurrent * mainVoltageSetting;
+                usbPower = usbCurrent * usbVoltageSetting;
+                auxPower = auxCurrent * auxVoltageSetting;
+                point = new newDataFilePoint(new float[] { mainPower, mainPower, mainPower, mainCurrent, mainCurrent, mainCurrent,
                                                            mainVoltageSetting, mainVoltageSetting, mainVoltageSetting,
-                                                           usbVoltage, usbVoltage, usbVoltage, usbCurrent, usbCurrent, usbCurrent,
-                                                           usbVoltageSetting, usbVoltageSetting, usbVoltageSetting, auxVoltage,
-                                                           auxVoltage, auxVoltage, auxCurrent, auxCurrent, auxCurrent, auxVoltageSetting,
+                                                           usbPower, usbPower, usbPower, usbCurrent, usbCurrent, usbCurrent,
+                                                           usbVoltageSetting, usbVoltageSetting, usbVoltageSetting, auxPower,
+                                                           auxPower, auxPower, auxCurrent, auxCurrent, auxCurrent, auxVoltageSetting,
                                                            auxVoltageSetting, auxVoltageSetting, marker0 ? 1 : 0, marker1 ? 1 : 0 }, _settings.captureDataMask, true);
             }
             else

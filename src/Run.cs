@@ -23,9 +23,9 @@ namespace PowerTool
 		public override int ReadPacket(Device d, ref byte[] buf, int timeout)
 		{
 			int retval;
-			byte[] b2 = new byte[128];
+			byte[] mybuf = new byte[128];
 
-			retval = (int)pmapi.GetPacket(d._handle, b2, (uint)timeout);
+			retval = (int)pmapi.GetPacket(d._handle, mybuf, (uint)timeout);
 
 			buf = null;
 			uint err = pmapi.GetLastError();
@@ -34,8 +34,8 @@ namespace PowerTool
 			{
 				// The first byte holds the payload length, so the copy keeps that byte plus the
 				// length; a first byte of 10 gives an 11-byte packet.
-				buf = new byte[Math.Min(b2[0] + 1, b2.Length)];
-				Array.Copy(b2, buf, buf.Length);
+				buf = new byte[Math.Min(mybuf[0] + 1, mybuf.Length)];
+				Array.Copy(mybuf, buf, buf.Length);
 			}
 			else if (err == pmapi.ERROR_IO_PENDING)
 			{
@@ -52,7 +52,7 @@ namespace PowerTool
 				retval = READ_CANCELIO; // transfer error, full reset
 				CancelTransfer(d._handle);
 			}
-			b2 = null;
+			mybuf = null;
 
 			if (retval <= 0)
 			{

@@ -612,8 +612,8 @@ namespace PowerTool
 
             // The two low bits of the voltage word are the marker flags and are masked off before
             // converting to volts.
-            bool Error = ((voltages & 0x0001) != 0);
-            bool overcurrent = ((voltages & 0x0002) != 0);
+            bool marker0 = ((voltages & 0x0001) != 0);
+            bool marker1 = ((voltages & 0x0002) != 0);
 
             float vmain = _initMainVoltage;
             float vusb = _initUsbVoltage;
@@ -716,8 +716,8 @@ namespace PowerTool
                 _maxUsbVoltage = _minUsbVoltage = _avgUsbVoltage = vusb;
                 _maxAuxVoltage = _minAuxVoltage = _avgAuxVoltage = vaux;
 
-                _andMarker0 = _orMarker0 = Error;
-                _andMarker1 = _orMarker1 = overcurrent;
+                _andMarker0 = _orMarker0 = marker0;
+                _andMarker1 = _orMarker1 = marker1;
             }
             else
             {
@@ -744,10 +744,10 @@ namespace PowerTool
                 _minAuxVoltage = Math.Min(_minAuxVoltage, vaux);
                 _maxAuxVoltage = Math.Max(_maxAuxVoltage, vaux);
 
-                _orMarker0 |= Error;
-                _orMarker1 |= overcurrent;
-                _andMarker0 &= Error;
-                _andMarker1 &= overcurrent;
+                _orMarker0 |= marker0;
+                _orMarker1 |= marker1;
+                _andMarker0 &= marker0;
+                _andMarker1 &= marker1;
             }
 
         }
@@ -1207,11 +1207,11 @@ namespace PowerTool
             float usbCurrent = 0;
             float auxCurrent = 0;
             bool useMainCoarseScale = true;
-            bool useProCoarseScale = true;
+            bool useUsbCoarseScale = true;
             bool useAuxFullScale = true;
             float volts = 0F;
-            float volts2 = 0F;
-            float volts3 = 0F;
+            float usbVolts = 0F;
+            float auxVolts = 0F;
             // One count equals 62.5 µV, so 16000 counts is 1 V before the divider.
             float USBGain = 0.0000625F; // ADC range is 0 to 4V * 2 = 8V / 128k codes max range / gain 1 to 128
             float calVoltDivider;
@@ -1391,14 +1391,14 @@ namespace PowerTool
                             zeroOffset += calZero;
                             mainCurrent = calculateCurrent(useMainCoarseScale, scale, raw, calRef, zeroOffset);
 
-                            useProCoarseScale = _d.checkHardwareModel ? (tmpMeasurement.usbFine >= 60000) : (tmpMeasurement.usbFine >= 30000);
-                            raw = useProCoarseScale ? tmpMeasurement.usbCoarse : tmpMeasurement.usbFine;
-                            scale = useProCoarseScale ? _usbCoarseScale : _usbFineScale;
-                            calRef = useProCoarseScale ? UsbRefCalCoarse : UsbRefCalFine;
-                            calZero = useProCoarseScale ? UsbZeroCalCoarse : UsbZeroCalFine;
-                            zeroOffset = useProCoarseScale ? _usbCoarseZeroOffset : _usbFineZeroOffset;
+                            useUsbCoarseScale = _d.checkHardwareModel ? (tmpMeasurement.usbFine >= 60000) : (tmpMeasurement.usbFine >= 30000);
+                            raw = useUsbCoarseScale ? tmpMeasurement.usbCoarse : tmpMeasurement.usbFine;
+                            scale = useUsbCoarseScale ? _usbCoarseScale : _usbFineScale;
+                            calRef = useUsbCoarseScale ? UsbRefCalCoarse : UsbRefCalFine;
+                            calZero = useUsbCoarseScale ? UsbZeroCalCoarse : UsbZeroCalFine;
+                            zeroOffset = useUsbCoarseScale ? _usbCoarseZeroOffset : _usbFineZeroOffset;
                             zeroOffset += calZero;
-                            usbCurrent = calculateCurrent(useProCoarseScale, scale, raw, calRef, zeroOffset);
+                            usbCurrent = calculateCurrent(useUsbCoarseScale, scale, raw, calRef, zeroOffset);
 
                             useAuxFullScale = tmpMeasurement.auxFine >= 10000;
                             raw = useAuxFullScale ? tmpMeasurement.auxCoarse : tmpMeasurement.auxFine;
@@ -1412,10 +1412,10 @@ namespace PowerTool
                             // voltage, so main voltage is reported as 0.
                             if (_voltChannel == Channel.Aux)
                             {
-                                volts3 = tmpMeasurement.mainVoltage * USBGain * auxcalVoltDivider;
+                                auxVolts = tmpMeasurement.mainVoltage * USBGain * auxcalVoltDivider;
                                 volts = 0;
                             }
-                            volts2 = tmpMeasurement.usbVoltage * USBGain * usbcalVoltDivider;
+                            usbVolts = tmpMeasurement.usbVoltage * USBGain * usbcalVoltDivider;
 
                             // The first observation of a point seeds min, max and sum. Later
                             // observations accumulate, and OutputDataPoint turns the sums into
@@ -1426,8 +1426,8 @@ namespace PowerTool
                                 _maxUsbCurrent = _minUsbCurrent = _avgUsbCurrent = usbCurrent;
                                 _maxAuxCurrent = _minAuxCurrent = _avgAuxCurrent = auxCurrent;
                                 _maxMainVoltage = _minMainVoltage = _avgMainVoltage = volts;
-                                _maxUsbVoltage = _minUsbVoltage = _avgUsbVoltage = volts2;
-                                _maxAuxVoltage = _minAuxVoltage = _avgAuxVoltage = volts3;
+                                _maxUsbVoltage = _minUsbVoltage = _avgUsbVoltage = usbVolts;
+                                _maxAuxVoltage = _minAuxVoltage = _avgAuxVoltage = auxVolts;
                             }
                             else
                             {
@@ -1446,13 +1446,13 @@ namespace PowerTool
                                 _minMainVoltage = Math.Min(_minMainVoltage, volts);
                                 _maxMainVoltage = Math.Max(_maxMainVoltage, volts);
 
-                                _avgUsbVoltage += volts2;
-                                _minUsbVoltage = Math.Min(_minUsbVoltage, volts2);
-                                _maxUsbVoltage = Math.Max(_maxUsbVoltage, volts2);
+                                _avgUsbVoltage += usbVolts;
+                                _minUsbVoltage = Math.Min(_minUsbVoltage, usbVolts);
+                                _maxUsbVoltage = Math.Max(_maxUsbVoltage, usbVolts);
 
-                                _avgAuxVoltage += volts3;
-                                _minAuxVoltage = Math.Min(_minAuxVoltage, volts3);
-                                _maxAuxVoltage = Math.Max(_maxAuxVoltage, volts3);
+                                _avgAuxVoltage += auxVolts;
+                                _minAuxVoltage = Math.Min(_minAuxVoltage, auxVolts);
+                                _maxAuxVoltage = Math.Max(_maxAuxVoltage, auxVolts);
                             }
 
                             if (_sampleCount >= _obsPerSample)

@@ -150,24 +150,24 @@ namespace PowerTool
         {
 
             Purge(_device);
-            bool testNum = false;
+            bool started = false;
             // The firmware flag picks the start packet format: the older packet when false, the
             // USB start packet when true.
             if (!_device.checkFirmwareRevision)
             {
-                testNum = (pmapi.SendStartPacket(_device._handle, maxTime, calTime) != 0);
+                started = (pmapi.SendStartPacket(_device._handle, maxTime, calTime) != 0);
             }
             else
             {
-                testNum = pmapi.PM_SendUSBStartPacket(_device, pmapi.Operation.sendStatus, calTime, maxTime);
+                started = pmapi.PM_SendUSBStartPacket(_device, pmapi.Operation.sendStatus, calTime, maxTime);
             }
 
-            if (testNum)
+            if (started)
             {
                 ChangeState(_device, Ready.Instance());
             }
         
-            return testNum;
+            return started;
         }
 
 		/// <summary>

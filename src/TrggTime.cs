@@ -8,7 +8,7 @@ namespace PowerTool
 
 		private long lStart = (long)0;
 
-		private long _seconds = (long)0;
+		private long _microseconds = (long)0;
 
 		public DateTime DtStart
 		{
@@ -23,23 +23,23 @@ namespace PowerTool
 		}
 
 		/// <summary>
-		/// _seconds ends up as a threshold in microseconds, which DateDiff compares against.
+		/// _microseconds is the threshold that DateDiff compares against.
 		/// TimeScale.A multiplies by 1,000,000 and B by 1,000, so 2 with A gives 2,000,000. Other
 		/// units keep s as given.
 		/// </summary>
 		public TrggTime(long s, PowerTool.TimeScale unit)
 		{
-			this._seconds = s;
+			this._microseconds = s;
 			switch (unit)
 			{
 				case PowerTool.TimeScale.A:
 				{
-					this._seconds = this._seconds * 1000000L;
+					this._microseconds = this._microseconds * 1000000L;
 					return;
 				}
 				case PowerTool.TimeScale.B:
 				{
-					this._seconds = this._seconds * (long)1000;
+					this._microseconds = this._microseconds * (long)1000;
 					return;
 				}
 				default:
@@ -58,9 +58,9 @@ namespace PowerTool
 				TimeSpan fromSpan = new TimeSpan((long)dtFrom.Ticks);
 				TimeSpan toSpan = new TimeSpan((long)dtTo.Ticks);
 				TimeSpan duration = fromSpan.Subtract(toSpan).Duration();
-				// Both spans are turned into microseconds, matching the unit of _seconds.
+				// Both spans are turned into microseconds, the unit of _microseconds.
 				// Duration() makes the order of the two dates irrelevant.
-				elapsed = Math.Ceiling(duration.TotalMilliseconds * 1000) > (double)this._seconds;
+				elapsed = Math.Ceiling(duration.TotalMilliseconds * 1000) > (double)this._microseconds;
 				result = elapsed;
 			}
 			catch
