@@ -394,9 +394,7 @@ namespace PowerTool
         {
             get
             {
-                SelectionData f = null;
-                f = _setting.selectionData;
-                return f;
+                return _setting.selectionData;
             }
         }
 
@@ -696,10 +694,10 @@ namespace PowerTool
             p.granularity = (uint)_setting.triggerSettingStruct.stop.exportGranularity;
             p.visible = visible;
             p.timeUnit = "seconds";
-            p.timeIndex = (UInt16)0;
-            p.currentIndex = (UInt16)1;
-            p.voltIndex = (UInt16)0;
-            p.powerIndex = (UInt16)1;
+            p.timeIndex = 0;
+            p.currentIndex = 1;
+            p.voltIndex = 0;
+            p.powerIndex = 1;
             p.fieldUnits = filedunits;
                        
             FileExport.WriteCSVFile(_setting, this.g_device, p);
@@ -1009,7 +1007,7 @@ namespace PowerTool
             {
                 ArrayList fieldArray = GetFieldMaskUint16Array();
 
-                for (int counter = 0; counter < (long)buffer.PointCount; counter++)
+                for (int counter = 0; counter < buffer.PointCount; counter++)
                 {
                     newDataFilePoint dfp = buffer.GetPoint(counter);
                     Single mainPower = 0;
@@ -1146,7 +1144,7 @@ namespace PowerTool
                 if (newBuffer == null) newBuffer = new newDataFileBuffer();
                 // Keeps at most samplesBefore points by dropping the oldest first, e.g. with
                 // samplesBefore = 3 and four points seen, only points 2..4 remain.
-                if ((long)newBuffer.PointCount >= samplesBefore)
+                if (newBuffer.PointCount >= samplesBefore)
                     newBuffer.RemoveEntry(0);
                 newBuffer.AddPoint(dfp);
             }

@@ -78,7 +78,6 @@ namespace PowerTool
                 pt5Read = File.Open(fileName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
                 pt5Writer = new BinaryWriter(pt5Write);
                 ptReader = new BinaryReader(pt5Read);
-                GlobalSetting binSetting;
                 // open compression related file handle
                 if (mode == FileMode.Create)
                 {
@@ -107,7 +106,6 @@ namespace PowerTool
                 pt5Engine = new SampleEngine(_device.statusBuffer, 1, false, true, false, true );
 				pt5Engine.Reset();
                 bIsNTFS = true;
-                binSetting = GlobalSetting.GetSettings();
                 cd4obs.sampleCount = 0;
             }
             catch (System.Exception exc)
@@ -411,9 +409,9 @@ namespace PowerTool
                 ptReader.BaseStream.Position = Pt5SampleOffset() + sampleNumber * sampleSize;
                 const float prec = 125.0f / 1.0e6f;
                 float mainVoltageSetting = 2.0f + _device._statusPacket.mainVoltageSetting * 0.01f;
-                float usbVoltage = (float)((float)_device._statusPacket.usbVoltage * 125.0f / 1.0e6f);
+                float usbVoltage = _device._statusPacket.usbVoltage * 125.0f / 1.0e6f;
                 if (_device._statusPacket.hardwareRevision < 2) usbVoltage /= 2;
-                float auxVoltage = (float)((float)_device._statusPacket.auxVoltage * 125.0f / 1.0e6f);
+                float auxVoltage = _device._statusPacket.auxVoltage * 125.0f / 1.0e6f;
                 if (_device._statusPacket.hardwareRevision < 3) auxVoltage /= 2;
 
                 int rawInt = 0;
@@ -512,9 +510,9 @@ namespace PowerTool
                 pointArray = new ArrayList();
                 ptReader.BaseStream.Position = Pt5SampleOffset() + sampleNumber * sampleSize;
                 float mainVoltageSetting = 2.0f + _device._statusPacket.mainVoltageSetting * 0.01f;
-                float usbVoltage = (float)((float)_device._statusPacket.usbVoltage * 125.0f / 1.0e6f);
+                float usbVoltage = _device._statusPacket.usbVoltage * 125.0f / 1.0e6f;
                 if (_device._statusPacket.hardwareRevision < 2) usbVoltage /= 2;
-                float auxVoltage = (float)((float)_device._statusPacket.auxVoltage * 125.0f / 1.0e6f);
+                float auxVoltage = _device._statusPacket.auxVoltage * 125.0f / 1.0e6f;
                 if (_device._statusPacket.hardwareRevision < 3) auxVoltage /= 2;
 
                 short rawShort = 0;
@@ -679,9 +677,9 @@ namespace PowerTool
             }
             if( !sampleMissing ) {
                 mainVoltageSetting = 2.0f + _device._statusPacket.mainVoltageSetting * 0.01f;
-                usbVoltageSetting = (float)((float)_device._statusPacket.usbVoltage * 62.5f / 1.0e6f);
+                usbVoltageSetting = _device._statusPacket.usbVoltage * 62.5f / 1.0e6f;
                 if( _device._hardwareRevision >= 2 ) usbVoltageSetting *= 2;
-                auxVoltageSetting = (float)((float)_device._statusPacket.auxVoltage * 62.5f / 1.0e6f);
+                auxVoltageSetting = _device._statusPacket.auxVoltage * 62.5f / 1.0e6f;
                 if( _device._hardwareRevision >= 3 ) auxVoltageSetting *= 2;
                 switch( voltSel ) {
                     case Channel.Main:
@@ -791,9 +789,9 @@ namespace PowerTool
             if (!sampleMissing)
             {
                 mainVoltageSetting = 2.0f + _device._statusPacket.mainVoltageSetting * 0.01f;
-                usbVoltageSetting = (float)((float)_device._statusPacket.usbVoltage * 62.5f / 1.0e6f);
+                usbVoltageSetting = _device._statusPacket.usbVoltage * 62.5f / 1.0e6f;
                 if (_device._hardwareRevision >= 2) usbVoltageSetting *= 2;
-                auxVoltageSetting = (float)((float)_device._statusPacket.auxVoltage * 62.5f / 1.0e6f);
+                auxVoltageSetting = _device._statusPacket.auxVoltage * 62.5f / 1.0e6f;
                 if (_device._hardwareRevision >= 3) auxVoltageSetting *= 2;
                 switch (voltSel)
                 {
@@ -964,10 +962,10 @@ namespace PowerTool
                     if( !sampleMissing ) {
                         mainVoltMin = 2.0f + _device._statusPacket.mainVoltageSetting * 0.01f;
                         mainVoltAvg = mainVoltMin; mainVoltMax = mainVoltMin;
-                        usbVoltMin = (float)((float)_device._statusPacket.usbVoltage * 62.5f / 1.0e6f);
+                        usbVoltMin = _device._statusPacket.usbVoltage * 62.5f / 1.0e6f;
                         if( _device._hardwareRevision >= 2 ) usbVoltMin *= 2;
                         usbVoltAvg = usbVoltMin; usbVoltMax = usbVoltMin;
-                        auxVoltMin = (float)((float)_device._statusPacket.auxVoltage * 62.5f / 1.0e6f);
+                        auxVoltMin = _device._statusPacket.auxVoltage * 62.5f / 1.0e6f;
                         if( _device._hardwareRevision >= 3 ) auxVoltMin *= 2;
                         auxVoltAvg = auxVoltMin; auxVoltMax = auxVoltMin;
                         switch( voltsel ) {
@@ -1113,10 +1111,10 @@ namespace PowerTool
                             }
                             float mainVoltageMin = (2.0f + _device._statusPacket.mainVoltageSetting * 0.01f);
                             float mainVoltageAvg = mainVoltageMin; float mainVoltageMax = mainVoltageMin;
-                            float usbVoltageMin = ((float)_device._statusPacket.usbVoltage * 62.5f / 1.0e6f);
+                            float usbVoltageMin = (_device._statusPacket.usbVoltage * 62.5f / 1.0e6f);
                             if (_device._hardwareRevision >= 2) usbVoltageMin *= 2;
                             float usbVoltageAvg = usbVoltageMin; float usbVoltageMax = usbVoltageMin;
-                            float auxVoltageMin = ((float)_device._statusPacket.auxVoltage * 62.5f / 1.0e6f);
+                            float auxVoltageMin = (_device._statusPacket.auxVoltage * 62.5f / 1.0e6f);
                             if (_device._hardwareRevision >= 3) auxVoltageMin *= 2;
                             float auxVoltageAvg = auxVoltageMin; float auxVoltageMax = auxVoltageMin;
                             switch (voltsel)
@@ -1327,10 +1325,10 @@ namespace PowerTool
                     {
                         mainVoltMin = 2.0f + _device._statusPacket.mainVoltageSetting * 0.01f;
                         mainVoltAvg = mainVoltMin; mainVoltMax = mainVoltMin;
-                        usbVoltMin = (float)((float)_device._statusPacket.usbVoltage * 62.5f / 1.0e6f);
+                        usbVoltMin = _device._statusPacket.usbVoltage * 62.5f / 1.0e6f;
                         if (_device._hardwareRevision >= 2) usbVoltMin *= 2;
                         usbVoltAvg = usbVoltMin; usbVoltMax = usbVoltMin;
-                        auxVoltMin = (float)((float)_device._statusPacket.auxVoltage * 62.5f / 1.0e6f);
+                        auxVoltMin = _device._statusPacket.auxVoltage * 62.5f / 1.0e6f;
                         if (_device._hardwareRevision >= 3) auxVoltMin *= 2;
                         auxVoltAvg = auxVoltMin; auxVoltMax = auxVoltMin;
                         switch (voltsel)
@@ -1484,10 +1482,10 @@ namespace PowerTool
                             }
                             float mainVoltageMin = (2.0f + _device._statusPacket.mainVoltageSetting * 0.01f);
                             float mainVoltageAvg = mainVoltageMin; float mainVoltageMax = mainVoltageMin;
-                            float usbVoltageMin = ((float)_device._statusPacket.usbVoltage * 62.5f / 1.0e6f);
+                            float usbVoltageMin = (_device._statusPacket.usbVoltage * 62.5f / 1.0e6f);
                             if (_device._hardwareRevision >= 2) usbVoltageMin *= 2;
                             float usbVoltageAvg = usbVoltageMin; float usbVoltageMax = usbVoltageMin;
-                            float auxVoltageMin = ((float)_device._statusPacket.auxVoltage * 62.5f / 1.0e6f);
+                            float auxVoltageMin = (_device._statusPacket.auxVoltage * 62.5f / 1.0e6f);
                             if (_device._hardwareRevision >= 3) auxVoltageMin *= 2;
                             float auxVoltageAvg = auxVoltageMin; float auxVoltageMax = auxVoltageMin;
                             switch (voltsel)
@@ -1685,13 +1683,11 @@ namespace PowerTool
 
         public static ushort Pt5StatusOffset()
         {
-            ushort val = 272; //fixed by spec.
-            return val;
+            return 272; //fixed by spec.
         }
         public static ushort Pt4StatusOffset()
         {
-            ushort val = 272; //fixed by spec.
-            return val;
+            return 272; //fixed by spec.
         }
         public static ushort Pt4StatusSize()
         {
@@ -1699,13 +1695,11 @@ namespace PowerTool
         }
         public static ushort Pt5SampleOffset()
         {
-            ushort val = 1024;//fixed by spec.
-            return val;
+            return 1024; //fixed by spec.
         }
         public static ushort Pt4SampleOffset()
         {
-            ushort val = 1024; //fixed by spec.
-            return val;
+            return 1024; //fixed by spec.
         }
         public static ushort Pt5SampleSize()
         {
@@ -1896,8 +1890,6 @@ namespace PowerTool
         {
             foreach (var info in dataStructure.GetType().GetFields())
             {
-                string sfieldname = info.Name;
-                string sfieldtype = info.FieldType.ToString();
                 string valueasstring = info.GetValue(dataStructure).ToString();
 
                 switch (info.FieldType.ToString())
@@ -2331,9 +2323,9 @@ namespace PowerTool
             if (filePos != fpLocTmp) ptReader.BaseStream.Position = fpLocTmp;
 
             sample.mainVoltage = 2.0 + sp.mainVoltageSetting * 0.01;
-            sample.usbVoltage = (double)((double)sp.usbVoltage * 125.0 / 1.0e6);
+            sample.usbVoltage = sp.usbVoltage * 125.0 / 1.0e6;
             if (sp.hardwareRevision < 2) sample.usbVoltage /= 2;
-            sample.auxVoltage = (double)((double)sp.auxVoltage * 125.0 / 1.0e6);
+            sample.auxVoltage = sp.auxVoltage * 125.0 / 1.0e6;
             if (sp.hardwareRevision < 3)
             {
                 sample.auxVoltage /= 2;
@@ -2422,9 +2414,9 @@ namespace PowerTool
             if (filePos != fpLocTmp) ptReader.BaseStream.Position = fpLocTmp;
 
             sample.mainVoltage = 2.0 + sp.mainVoltageSetting * 0.01;
-            sample.usbVoltage = (double)((double)sp.usbVoltage * 125.0 / 1.0e6);
+            sample.usbVoltage = sp.usbVoltage * 125.0 / 1.0e6;
             if (sp.hardwareRevision < 2) sample.usbVoltage /= 2;
-            sample.auxVoltage = (double)((double)sp.auxVoltage * 125.0 / 1.0e6);
+            sample.auxVoltage = sp.auxVoltage * 125.0 / 1.0e6;
             if (sp.hardwareRevision < 3)
             {
                 sample.auxVoltage /= 2;

@@ -93,20 +93,20 @@ namespace PowerTool
             for (int i = 0; i < fieldMap.GetLength(0); i++)
                 fieldMapIndex[fieldMap[i]] = i;
 
-            ushort[] chanArray = new ushort[] { (ushort)g_setting.chanMain, 
-                                                (ushort)g_setting.chanUSB, 
-                                                (ushort)g_setting.chanAux };
+            ushort[] chanArray = new ushort[] { g_setting.chanMain, 
+                                                g_setting.chanUSB, 
+                                                g_setting.chanAux };
             string[] chanNames = new string[] { "Main", "USB", "Aux" };
 
-            ushort[] fieldArray = new ushort[] { (ushort)g_setting.fieldAvgCurr, 
-                                                 (ushort)g_setting.fieldAvgPwr, 
-                                                 (ushort)g_setting.fieldAvgVolt, 
-                                                 (ushort)g_setting.fieldMinCurr, 
-                                                 (ushort)g_setting.fieldMinPwr, 
-                                                 (ushort)g_setting.fieldMinVolt, 
-                                                 (ushort)g_setting.fieldMaxCurr, 
-                                                 (ushort)g_setting.fieldMaxPwr, 
-                                                 (ushort)g_setting.fieldMaxVolt };
+            ushort[] fieldArray = new ushort[] { g_setting.fieldAvgCurr, 
+                                                 g_setting.fieldAvgPwr, 
+                                                 g_setting.fieldAvgVolt, 
+                                                 g_setting.fieldMinCurr, 
+                                                 g_setting.fieldMinPwr, 
+                                                 g_setting.fieldMinVolt, 
+                                                 g_setting.fieldMaxCurr, 
+                                                 g_setting.fieldMaxPwr, 
+                                                 g_setting.fieldMaxVolt };
             string[] fieldNames = new string[] { "Avg Current", "Avg Power", "Avg Voltage", 
                                                  "Min Current", "Min Power", "Min Voltage", 
                                                  "Max Current", "Max Power", "Max Voltage" };
@@ -151,8 +151,6 @@ namespace PowerTool
                         // large enough for the largest key.
                         if (Params.visible[key])
                         {
-                            string fieldName = chanNames[chanIndex] + " " + fieldNames[fieldIndex] +
-                                               " (" + Params.fieldUnits[fieldIndex].ToString();
                             writer.Write("," + chanNames[chanIndex] + " " + fieldNames[fieldIndex] +
                                                " (" + Params.fieldUnits[fieldIndex].ToString() + ")");
                         }

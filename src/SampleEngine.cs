@@ -411,12 +411,12 @@ namespace PowerTool
             _lastMarker1 = false;
             if (_d.checkFirmwareRevision)
             {
-                _mainFineScale = (float)_d._statusPacket.mainFineScale;
-                _mainCoarseScale = (float)_d._statusPacket.mainCoarseScale;
-                _usbFineScale = (float)_d._statusPacket.usbFineScale;
-                _usbCoarseScale = (float)_d._statusPacket.usbCoarseScale;
-                _auxFineScale = (float)_d._statusPacket.auxFineScale;
-                _auxCoarseScale = (float)_d._statusPacket.auxCoarseScale;
+                _mainFineScale = _d._statusPacket.mainFineScale;
+                _mainCoarseScale = _d._statusPacket.mainCoarseScale;
+                _usbFineScale = _d._statusPacket.usbFineScale;
+                _usbCoarseScale = _d._statusPacket.usbCoarseScale;
+                _auxFineScale = _d._statusPacket.auxFineScale;
+                _auxCoarseScale = _d._statusPacket.auxCoarseScale;
                 _mainFineZeroOffset = _d._statusPacket.mainFineZeroOffset;
                 _mainCoarseZeroOffset = _d._statusPacket.mainCoarseZeroOffset;
                 _usbFineZeroOffset = _d._statusPacket.USBFineZeroOffset;
@@ -482,12 +482,12 @@ namespace PowerTool
 
             if (_d.checkFirmwareRevision)
             {
-                _mainFineScale = (float)_d._statusPacket.mainFineScale;
-                _mainCoarseScale = (float)_d._statusPacket.mainCoarseScale;
-                _usbFineScale = (float)_d._statusPacket.usbFineScale;
-                _usbCoarseScale = (float)_d._statusPacket.usbCoarseScale;
-                _auxFineScale = (float)_d._statusPacket.auxFineScale;
-                _auxCoarseScale = (float)_d._statusPacket.auxCoarseScale;
+                _mainFineScale = _d._statusPacket.mainFineScale;
+                _mainCoarseScale = _d._statusPacket.mainCoarseScale;
+                _usbFineScale = _d._statusPacket.usbFineScale;
+                _usbCoarseScale = _d._statusPacket.usbCoarseScale;
+                _auxFineScale = _d._statusPacket.auxFineScale;
+                _auxCoarseScale = _d._statusPacket.auxCoarseScale;
             }
             else
             {
@@ -951,7 +951,7 @@ namespace PowerTool
                 double lowFailLimit = LowFailCalLimit(sampleType, fineScale, avg);
                 double highFailLimit = HighFailCalLimit(sampleType, fineScale, avg);
                 double offByFactor;
-                double next = (double)val;
+                double next = val;
                 // offByFactor has no effect on the status. A next value of 0 makes the quotient
                 // infinite without throwing.
                 bool ret = ((next < lowFailLimit) || (next > highFailLimit));
@@ -1062,13 +1062,13 @@ namespace PowerTool
 
         void HVStoreCalibration(byte[] packet, pmapi.SampleType sampleType, bool fine, ref int offset)
         {
-            UInt16 MainMant = (UInt16)System.BitConverter.ToUInt16(packet, offset);
+            UInt16 MainMant = System.BitConverter.ToUInt16(packet, offset);
             offset += 2;
-            UInt16 usbMant = (UInt16)System.BitConverter.ToUInt16(packet, offset);
+            UInt16 usbMant = System.BitConverter.ToUInt16(packet, offset);
             offset += 2;
-            Int16 auxMant = (Int16)System.BitConverter.ToInt16(packet, offset);
+            Int16 auxMant = System.BitConverter.ToInt16(packet, offset);
             offset += 2;
-            Int16 adc = (Int16)System.BitConverter.ToInt16(packet, offset);
+            Int16 adc = System.BitConverter.ToInt16(packet, offset);
             offset += 2;
 
             // dev is computed but never read.
@@ -1152,14 +1152,11 @@ namespace PowerTool
         /// </summary>
         float processCurrent(bool coarse, float scale, UInt16 Raw, UInt16 calRef, float calZero)
         {
-            float finalUnits;
             float elementScale = (calRef == calZero) ? 0 : scale / (calRef - calZero);
-            float masterCurrent = 0.0f;
-            masterCurrent = (elementScale * (Raw - calZero));
+            float masterCurrent = (elementScale * (Raw - calZero));
             if (!coarse)
                 masterCurrent = masterCurrent / 1000.0F;//Convert fine range measurement to uA or uA.
-            finalUnits = masterCurrent;
-            return (finalUnits);
+            return masterCurrent;
         }
         /// <summary>
         /// This overload ignores calRef and uses a fixed span of 30000 counts. For example, scale 1
@@ -1167,14 +1164,11 @@ namespace PowerTool
         /// </summary>
         float processCurrent(bool coarse, float scale, int Raw, int calRef, int calZero)
         {
-            float finalUnits;
             float elementScale = scale / 30000;
-            float masterCurrent = 0.0f;
-            masterCurrent = (elementScale * (Raw - calZero));
+            float masterCurrent = (elementScale * (Raw - calZero));
             if (!coarse)
                 masterCurrent = masterCurrent / 1000.0F;//Convert fine range measurement to uA or uA.
-            finalUnits = masterCurrent;
-            return (finalUnits);
+            return masterCurrent;
         }
         /// <summary>
         /// Parses a packet whose header holds a 16-bit cumulative dropped-observation count, an
@@ -1226,7 +1220,7 @@ namespace PowerTool
             int calRef = 0;
             int calZero = 0;
             float zeroOffset = 0F;
-            Byte chipIDbits = (Byte)32;
+            Byte chipIDbits = 32;
             for (int i = 0; i < obsCount; i++)
             {
                 int raw = 0;
@@ -1504,15 +1498,12 @@ namespace PowerTool
         /// </summary>
         float calculateCurrent(bool coarse, float scale, int Raw, int calRef, float calZero)
         {
-            float finalUnits;
             float elementScale = (calRef == calZero) ? 0 : scale / (calRef - calZero);
-            float masterCurrent = 0.0f;
 
-            masterCurrent = (elementScale * (Raw - calZero));
+            float masterCurrent = (elementScale * (Raw - calZero));
             if (!coarse)
                 masterCurrent = masterCurrent / 1000.0F;//Convert fine range measurement to uA or uA.
-            finalUnits = masterCurrent;
-            return (finalUnits);
+            return masterCurrent;
         }
         public uint ProcessPacket(byte[] packet)
         {

@@ -6,9 +6,9 @@ namespace PowerTool
 	{
 		private DateTime dtStart = DateTime.MinValue;
 
-		private long lStart = (long)0;
+		private long lStart = 0;
 
-		private long _microseconds = (long)0;
+		private long _microseconds = 0;
 
 		public DateTime DtStart
 		{
@@ -39,7 +39,7 @@ namespace PowerTool
 				}
 				case PowerTool.TimeScale.B:
 				{
-					this._microseconds = this._microseconds * (long)1000;
+					this._microseconds = this._microseconds * 1000;
 					return;
 				}
 				default:
@@ -51,17 +51,15 @@ namespace PowerTool
 
 		private bool DateDiff(DateTime dtFrom, DateTime dtTo)
 		{
-			bool elapsed = true;
 			bool result;
 			try
 			{
-				TimeSpan fromSpan = new TimeSpan((long)dtFrom.Ticks);
-				TimeSpan toSpan = new TimeSpan((long)dtTo.Ticks);
+				TimeSpan fromSpan = new TimeSpan(dtFrom.Ticks);
+				TimeSpan toSpan = new TimeSpan(dtTo.Ticks);
 				TimeSpan duration = fromSpan.Subtract(toSpan).Duration();
 				// Both spans are turned into microseconds, the unit of _microseconds.
 				// Duration() makes the order of the two dates irrelevant.
-				elapsed = Math.Ceiling(duration.TotalMilliseconds * 1000) > (double)this._microseconds;
-				result = elapsed;
+				result = Math.Ceiling(duration.TotalMilliseconds * 1000) > this._microseconds;
 			}
 			catch
 			{
@@ -73,7 +71,6 @@ namespace PowerTool
 		public override bool IsOK(PowerTool.newDataFilePoint dfp, bool marker)
 		{
 			this.ProcessConditionBuffer(dfp);
-			bool result;
 			// Once bFlag is set, the trigger stays fired and the clock is no longer read.
 			if (!this.bFlag)
 			{
@@ -83,17 +80,12 @@ namespace PowerTool
 					this.dtStart = DateTime.Now;
 				}
 				this.bFlag = this.DateDiff(this.dtStart, DateTime.Now);
-				if (this.lStart == (long)0)
+				if (this.lStart == 0)
 				{
 					this.lStart = DateTime.Now.Ticks;
 				}
-				result = this.bFlag;
 			}
-			else
-			{
-				result = this.bFlag;
-			}
-			return result;
+			return this.bFlag;
 		}
 	}
 }

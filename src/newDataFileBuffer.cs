@@ -50,7 +50,7 @@ namespace PowerTool
 		{
 			get
 			{
-				return (long)this.pointCount > (long)this.queue.Count;
+				return this.pointCount > this.queue.Count;
 			}
 		}
 
@@ -74,7 +74,7 @@ namespace PowerTool
 			}
 			set
 			{
-				if ((ulong)this.pointCount != (ulong)value)
+				if (this.pointCount != value)
 				{
 					this.pointCount = value;
 				}
@@ -85,7 +85,7 @@ namespace PowerTool
 		{
 			get
 			{
-				return (long)this.queue.Count;
+				return this.queue.Count;
 			}
 		}
 
@@ -122,7 +122,7 @@ namespace PowerTool
 			toBuffer.offset = this.offset;
 			toBuffer.pointCount = this.pointCount;
 			toBuffer.fieldCount = this.fieldCount;
-			toBuffer.queue = new ArrayList((int)this.queue.Count);
+			toBuffer.queue = new ArrayList(this.queue.Count);
 			try
 			{
 				// The clone is shallow, so both buffers share the same point objects.

@@ -183,7 +183,7 @@ namespace PowerTool // Utils for PowerTools-specific functions
                     if (vals.Length >= 2) _minor = uint.Parse(vals[1]);
                     if (vals.Length >= 3)
                     {
-                        string rev = (string)(vals[2]);
+                        string rev = vals[2];
                         // A trailing letter on the third part becomes the revision as its
                         // lower-case character code, so 'd' becomes 100. This needs at least one
                         // digit before the letter. A lone "d" reaches uint.Parse and throws.
