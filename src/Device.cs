@@ -2100,8 +2100,7 @@ namespace PowerTool
                 {
                     ChangeState(Stopped.Instance());
                     GlobalSetting.GetSettings().runState = RunState.Stopped;
-                    // StopCapture is called from this read thread itself. Its Join then waits on
-                    // its own thread for up to 1000 ms before it returns.
+                    // StopCapture is called from this read thread itself, so it does not join it.
                     StopCapture();
                     _stopping = false;
                     _allowPolling = true;

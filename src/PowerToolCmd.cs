@@ -532,7 +532,7 @@ namespace PowerTool {
     }
 
     /// <summary>
-    /// A at or above the value, B at or below it, C rises by more than it, D falls by less.
+    /// A at or above the value, B at or below it, C rises by more than it, D falls by more than it.
     /// </summary>
     public enum Condition {
         A,
