@@ -183,12 +183,12 @@ namespace PowerTool
             // seed is replaced by the first real value.
             double[,] acc = { { 0, 0, 0, double.MaxValue, double.MaxValue, double.MaxValue, double.MinValue, double.MinValue, double.MinValue }, { 0, 0, 0, double.MaxValue, double.MaxValue, double.MaxValue, double.MinValue, double.MinValue, double.MinValue }, { 0, 0, 0, double.MaxValue, double.MaxValue, double.MaxValue, double.MinValue, double.MinValue, double.MinValue } };
 
-            var pointsPerSample = g_setting.hwSampleRate;
-            var pointsPerCalculation = (int)g_setting.swSampleRate;
+            var hwSampleRate = g_setting.hwSampleRate;
+            var swSampleRate = (int)g_setting.swSampleRate;
             // Raw samples folded into one exported point. For example, a hardware rate of 5000 and
             // a software rate of 50 give 100. A software rate of zero or less, or a result below
             // 1, gives 1.
-            var resampleRate = Math.Max(1, pointsPerCalculation > 0 ? pointsPerSample / pointsPerCalculation : 1);
+            var resampleRate = Math.Max(1, swSampleRate > 0 ? hwSampleRate / swSampleRate : 1);
 
             var fileWriter = new StreamWriter(Params.fileName);
             
@@ -217,7 +217,7 @@ namespace PowerTool
                   fileWriter.Write("," + debugColumnName);
             
                 fileWriter.WriteLine();
-                var markerConversion = timeFactors[Params.timeIndex];
+                var timeFactor = timeFactors[Params.timeIndex];
                 // The initial voltages are read from a fixed header offset, as three consecutive
                 // UInt16 values in the order main, USB, aux.
                 g_setting.dataFile.ptReader.BaseStream.Position = 0x98;
@@ -237,7 +237,7 @@ namespace PowerTool
                     initUsbVoltage *= 2;                    
                 
                 // Pt4 firmware doesn't have an initial aux voltage recorded
-                var Pt4AuxVoltage = g_setting.dataFile.ptReader.ReadUInt16();
+                g_setting.dataFile.ptReader.ReadUInt16();
                 // The aux start voltage comes from the device status packet rather than the file.
                 // The read above only moves the reader past the aux word.
                 float initAuxVoltage = 62.5f * g_device._statusPacket.auxVoltage / 1e6f;
@@ -254,12 +254,12 @@ namespace PowerTool
                 // seconds, then dividing by the unit's seconds-per-unit factor rescales it. For
                 // example, start 10000 at 5000 Hz is 2 s, and with timeIndex 1 (1e-3) that is 2000
                 // ms.
-                double txStart = (double)Params.sampleStart / (double)pointsPerSample / markerConversion;
-                double txEnd = (double)Params.sampleEnd / (double)pointsPerSample / markerConversion;
+                double startTime = (double)Params.sampleStart / (double)hwSampleRate / timeFactor;
+                double endTime = (double)Params.sampleEnd / (double)hwSampleRate / timeFactor;
 
-                var markerTime = txStart;
+                var pointTime = startTime;
                 var obs = new CalibratedObs();
-                float[] markerValues = {
+                float[] lastValues = {
                     obs.minMainPower, obs.avgMainPower, obs.maxMainPower,
                     obs.minMainCurrent, obs.avgMainCurrent, obs.maxMainCurrent,
                     obs.minMainVoltage, obs.avgMainVoltage, obs.maxMainVoltage,
@@ -276,7 +276,7 @@ namespace PowerTool
 
                 // Stops at end of file or once the point time reaches the requested end, whichever
                 // comes first.
-                while (filePos < g_setting.dataFile.ptReader.BaseStream.Length && markerTime < txEnd)
+                while (filePos < g_setting.dataFile.ptReader.BaseStream.Length && pointTime < endTime)
                 {
                     GetPt4Point(ref filePos, resampleRate, ref obs, initMainVoltage, initUsbVoltage, initAuxVoltage, g_device, g_setting);
 
@@ -291,14 +291,14 @@ namespace PowerTool
                     if (obs.sampleCount > 0)
                     {
                         // calculate the current time
-                        markerTime = txStart + (double)(count * resampleRate) / (double)pointsPerSample / markerConversion;
+                        pointTime = startTime + (double)(count * resampleRate) / (double)hwSampleRate / timeFactor;
                         count++;
                         // Points whose average main current magnitude is above 1e20 are dropped
                         // unwritten. Count and time have already advanced, so the timeline keeps a
                         // gap there.
                         if (Math.Abs(obs.avgMainCurrent) > 1e20)
                             continue;
-                        float [] thisMarkerValues = {
+                        float [] values = {
                             obs.minMainPower, obs.avgMainPower, obs.maxMainPower,
                             obs.minMainCurrent, obs.avgMainCurrent, obs.maxMainCurrent,
                             obs.minMainVoltage, obs.avgMainVoltage, obs.maxMainVoltage,
@@ -311,7 +311,7 @@ namespace PowerTool
                             obs.orMarker0 ? 1: 0, obs.orMarker1 ? 1: 0};
 
                         if (skipPoint == false)
-                            fileWriter.Write(markerTime.ToString(timeFormats[Params.timeIndex], CultureInfo.InvariantCulture));
+                            fileWriter.Write(pointTime.ToString(timeFormats[Params.timeIndex], CultureInfo.InvariantCulture));
 
                         for (UInt32 i = 0; i < chanOrder.GetLength(0); i++)
                         {
@@ -327,11 +327,11 @@ namespace PowerTool
                                     {
                                         if ((fieldOrder[j] & g_setting.fieldMaxMask) != 0)
                                         {
-                                            thisMarkerValues[(int)idx[id]] = Math.Max(thisMarkerValues[(int)idx[id]], markerValues[(int)idx[id]]);
+                                            values[(int)idx[id]] = Math.Max(values[(int)idx[id]], lastValues[(int)idx[id]]);
                                         }
                                         if ((fieldOrder[j] & g_setting.fieldMinMask) != 0)
                                         {
-                                            thisMarkerValues[(int)idx[id]] = Math.Min(thisMarkerValues[(int)idx[id]], markerValues[(int)idx[id]]);
+                                            values[(int)idx[id]] = Math.Min(values[(int)idx[id]], lastValues[(int)idx[id]]);
                                         }
                                     }
 
@@ -342,7 +342,7 @@ namespace PowerTool
                                         (fieldOrder[j] & g_setting.fieldPwrMask) != 0 ? powerFactors[Params.powerIndex] :
                                         (fieldOrder[j] & g_setting.fieldVoltMask) != 0 ? voltFactors[Params.voltIndex] : 1.0;
 
-                                    var val = factor * thisMarkerValues[(int)idx[id]];
+                                    var val = factor * values[(int)idx[id]];
                                     if (j < 3)
                                         acc[i, j] += val;
                                     else if (j < 6)
@@ -380,7 +380,7 @@ namespace PowerTool
                             fileWriter.WriteLine();
                         }
                         // Kept so the next point's min and max can include this one.
-                        markerValues = thisMarkerValues;
+                        lastValues = values;
                         isInitialSample = false;
                     }
 
@@ -424,7 +424,7 @@ namespace PowerTool
                 if (g_setting.dataFile.ptReader.BaseStream.Position != filePos)
                     g_setting.dataFile.ptReader.BaseStream.Position = filePos;
 
-                var markerChannel = (g_device._statusPacket.leds & 8) != 0
+                var voltChannel = (g_device._statusPacket.leds & 8) != 0
                     ? Channel.Aux
                     : Channel.Main;
 
@@ -564,7 +564,7 @@ namespace PowerTool
                         var voltage = voltageRaw * 62.5f / 1e6f;
                         // Only the channel picked from bit 3 of the status LEDs gets the measured
                         // voltage. The others keep their start voltages.
-                        switch (markerChannel)
+                        switch (voltChannel)
                         {
                             case Channel.Main:
                                 if (g_device._statusPacket.hardwareRevision >= 2)
